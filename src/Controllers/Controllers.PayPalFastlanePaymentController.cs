@@ -1,0 +1,107 @@
+using System.Security.Cryptography;
+using MelveVo.Plugin.Payments.PayPalFastlane.Models;
+using MelveVo.Plugin.Payments.PayPalFastlane.Models.Fastlane;
+using MelveVo.Plugin.Payments.PayPalFastlane.Services;
+using Microsoft.AspNetCore.Http;
+using Newtonsoft.Json;
+using Nop.Core;
+using Nop.Core.Domain.Payments;
+using Nop.Data;
+using Nop.Services.Configuration;
+using Nop.Services.Customers;
+using Nop.Services.Directory;
+using Nop.Services.Logging;
+using Nop.Services.Messages;
+using Nop.Services.Orders;
+using Nop.Services.Payments;
+using Nop.Services.Security;
+using Nop.Services.Stores;
+using Nop.Web.Framework.Controllers;
+using System.Globalization;
+
+namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers;
+
+public partial class PayPalFastlanePaymentController : BasePaymentController
+{
+    #region Webhook
+
+    public async Task ProcessWebhookEventAsync(string rawRequestString)
+    {
+        var webhookRefundEvent = JsonConvert.DeserializeObject<WebhookEventV2<RefundWebhookResource>>(rawRequestString);
+        var refund = webhookRefundEvent?.Resource;
+        if (refund is null)
+        {
+            if (_settings.DebugMode)
+                await LogMessageAsync("Refund processing error. Refund is empty.");
+        }
+        else
+        {
+            if (_settings.DebugMode)
+                await LogMessageAsync($"Processing refund: RefundID: {refund.Id}, Status: {refund.Status}, Order ID: {refund.CustomId}");
+
+            //check refund status
+            if (!refund.Status.Equals("COMPLETED", StringComparison.OrdinalIgnoreCase))
+            {
+                if (_settings.DebugMode)
+                    await LogMessageAsync($"Refund processing error. Status is not 'COMPLETED' but {refund.Status}");
+            }
+            else
+            {
+                var order = await GetOrderAsync(refund.CustomId, refund.InvoiceId);
+
+                //check a returned order
+                if (order is null)
+                {
+                    if (_settings.DebugMode)
+                        await LogMessageAsync($"Refund processing error. Order isn't submitted by this plugin. Order ID={refund.CustomId}");
+                }
+                else if (order.PaymentStatus != PaymentStatus.Paid)
+                {
+                    if (_settings.DebugMode)
+                        await LogMessageAsync($"Order # {order.Id} can't be refunded. Payment status is {order.PaymentStatus}");
+                }
+                else
+                {
+                    var orderTotal = order.OrderTotal;
+
+                    if (decimal.TryParse(refund.Amount?.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out var cvt))
+                    {
+                        orderTotal = cvt;
+                        if (_currencyService.SupportMultiCurrency && order.CurrencyRate > decimal.Zero)
+                            orderTotal = Math.Round(cvt / order.CurrencyRate, 2);
+                    }
+
+                    if (orderTotal < order.OrderTotal && _orderProcessingService.CanPartiallyRefundOffline(order, orderTotal))
+                    {
+                        await _orderProcessingService.PartiallyRefundOfflineAsync(order, orderTotal);
+
+                        await AddOrderNoteAsync(order, $"The Order was partially refunded by PayPal Fastlane. Amount: {orderTotal}");
+
+                        if (_settings.DebugMode)
+                            await LogMessageAsync($"Order # {order.Id} is partially refunded in nopCommerce. Amount: {orderTotal}");
+                    }
+                    else if (_orderProcessingService.CanRefundOffline(order))
+                    {
+                        await _orderProcessingService.RefundOfflineAsync(order);
+
+                        await AddOrderNoteAsync(order, $"Order was refunded by PayPal Fastlane. Amount: {orderTotal}");
+
+                        if (_settings.DebugMode)
+                            await LogMessageAsync($"Order # {order.Id} is refunded in nopCommerce.");
+                    }
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Logs the value to the nopCommerce log.
+    /// </summary>
+    /// <param name="message">Message text.</param>
+    protected async Task LogMessageAsync(string message)
+    {
+        if (_settings.DebugMode && _logger != null)
+            await _logger.LogMessageAsync(message);
+    }
+    #endregion
+}
