@@ -1,3 +1,5 @@
+using Nop.Core.Domain.Localization;
+
 namespace MelveVo.Plugin.Payments.PayPalFastlane;
 
 /// <summary>
@@ -51,6 +53,38 @@ public static class PayPalFastlaneDefaults
     /// Gets a payment request timeout in seconds
     /// </summary>
     public static int PaymentRequestTimeout => 60;
+
+    /// <summary>
+    /// Gets the plugin system name
+    /// </summary>
+    public static string SystemName => "Payments.PayPalFastlane";
+
+    /// <summary>
+    /// Gets the system name of the nopCommerce pickup in store provider
+    /// </summary>
+    public static string InStorePickupSystemName => "Pickup.PickupInStore";
+
+    /// <summary>
+    /// Gets the keys of the order notes that the webhook handlers write
+    /// </summary>
+    public const string Capture = "Capture";
+    public const string Auth = "Auth";
+    public const string PartialRefund = "PartialRefund";
+
+    private static readonly Dictionary<string, string> _texts = new()
+    {
+        [Capture] = "PayPal Fastlane webhook: the capture is pending.",
+        [Auth] = "PayPal Fastlane webhook: the payment is authorized.",
+        [PartialRefund] = "PayPal Fastlane webhook: the payment is refunded."
+    };
+
+    /// <summary>
+    /// Gets the order note text of a key in a language (English texts only)
+    /// </summary>
+    public static string GetText(Language language, string key)
+    {
+        return _texts.TryGetValue(key, out var text) ? text : key;
+    }
 
     #endregion
 }

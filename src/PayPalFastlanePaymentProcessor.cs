@@ -22,7 +22,6 @@ using Nop.Services.Payments;
 using Nop.Services.Plugins;
 using Nop.Services.Stores;
 using Nop.Services.Common;
-using Nop.Services.Helpers;
 
 
 namespace MelveVo.Plugin.Payments.PayPalFastlane;
@@ -44,7 +43,7 @@ public class PayPalFastlanePaymentProcessor : BasePlugin, IPaymentMethod
     private readonly PayPalFastlaneSettings _paypalPaymentSettings;
     private readonly PayPalFastlaneApiClient _apiClient;
     private readonly bool _showDebugInfo;
-    private readonly FNSLogger? _fnsLogger;
+    private readonly ZENDATRALogger? _fnsLogger;
 
     public PayPalFastlanePaymentProcessor(ILocalizationService localizationService,
         ISettingService settingService,
@@ -72,7 +71,7 @@ public class PayPalFastlanePaymentProcessor : BasePlugin, IPaymentMethod
         this._paypalPaymentSettings = paypalPaymentSettings;
         this._apiClient = apiClient;
         this._showDebugInfo = this._paypalPaymentSettings.showDebugInfo;
-        this._fnsLogger = new FNSLogger(_showDebugInfo);
+        this._fnsLogger = new ZENDATRALogger(_showDebugInfo);
     }
     #endregion
 
@@ -167,7 +166,7 @@ public class PayPalFastlanePaymentProcessor : BasePlugin, IPaymentMethod
         SetOrderCustomValue(
             processPaymentRequest,
             PayPalFastlaneDefaults.PaidWithCustomValue,
-            PaymentDetailsHelper.FormatPaidWith(paymentSource));
+            PaymentDetailsHelper.FormatPaidWith(paymentSource, null));
 
         SetOrderCustomValue(
             processPaymentRequest,
@@ -388,7 +387,7 @@ public class PayPalFastlanePaymentProcessor : BasePlugin, IPaymentMethod
 
             if (_showDebugInfo)
                 await LogDebugAsync(
-                    $"Capture {captureResponse.Id} result: {captureResponse.Status}{PaymentDetailsHelper.FormatLogDetails(captureResponse.ProcessorResponse)}");
+                    $"Capture {captureResponse.Id} result: {captureResponse.Status}{PaymentDetailsHelper.FormatLogDetails(captureResponse.ProcessorResponse, null)}");
 
             try
             {
@@ -552,7 +551,7 @@ public class PayPalFastlanePaymentProcessor : BasePlugin, IPaymentMethod
     public override string GetConfigurationPageUrl()
     {
         var storeLocation = _webHelper.GetStoreLocation();
-        return $"{storeLocation}Admin/PayPalFastlane/Configure";
+        return $"{storeLocation}Admin/PayPalFastlaneSettings/Configure";
     }
     public Type GetPublicViewComponent()
     {

@@ -166,8 +166,8 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Components
             {
                 var modelError = new Models.PayPalFastlineModel();
                 modelError.Warnings.Add(await _vsn.GetMessageAboutLicenceAsync());
-                var viewPath = await ResolveViewPathHelper.GetViewPathAsync("MelveVo.Plugin.Payments.PayPalFastlane.Views.PaymentInfo");
-                return await ViewAsync(viewPath, modelError);
+                var errorViewPath = await ResolveViewPathHelper.GetViewPathAsync("MelveVo.Plugin.Payments.PayPalFastlane.Views.PaymentInfo");
+                return await ViewAsync(errorViewPath, modelError);
             }
 
             var cartProductIds = cart

@@ -31,33 +31,33 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
         var refund = webhookRefundEvent?.Resource;
         if (refund is null)
         {
-            if (_settings.DebugMode)
+            if (_showDebugInfo)
                 await LogMessageAsync("Refund processing error. Refund is empty.");
         }
         else
         {
-            if (_settings.DebugMode)
+            if (_showDebugInfo)
                 await LogMessageAsync($"Processing refund: RefundID: {refund.Id}, Status: {refund.Status}, Order ID: {refund.CustomId}");
 
             //check refund status
             if (!refund.Status.Equals("COMPLETED", StringComparison.OrdinalIgnoreCase))
             {
-                if (_settings.DebugMode)
+                if (_showDebugInfo)
                     await LogMessageAsync($"Refund processing error. Status is not 'COMPLETED' but {refund.Status}");
             }
             else
             {
-                var order = await GetOrderAsync(refund.CustomId, refund.InvoiceId);
+                var order = await ResolveWebhookOrderAsync(refund.CustomId, refund.InvoiceId);
 
                 //check a returned order
                 if (order is null)
                 {
-                    if (_settings.DebugMode)
+                    if (_showDebugInfo)
                         await LogMessageAsync($"Refund processing error. Order isn't submitted by this plugin. Order ID={refund.CustomId}");
                 }
                 else if (order.PaymentStatus != PaymentStatus.Paid)
                 {
-                    if (_settings.DebugMode)
+                    if (_showDebugInfo)
                         await LogMessageAsync($"Order # {order.Id} can't be refunded. Payment status is {order.PaymentStatus}");
                 }
                 else
@@ -67,7 +67,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                     if (decimal.TryParse(refund.Amount?.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out var cvt))
                     {
                         orderTotal = cvt;
-                        if (_currencyService.SupportMultiCurrency && order.CurrencyRate > decimal.Zero)
+                        if (_paypalPaymentSettings.SupportMultiCurrency && order.CurrencyRate > decimal.Zero)
                             orderTotal = Math.Round(cvt / order.CurrencyRate, 2);
                     }
 
@@ -75,18 +75,18 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                     {
                         await _orderProcessingService.PartiallyRefundOfflineAsync(order, orderTotal);
 
-                        await AddOrderNoteAsync(order, $"The Order was partially refunded by PayPal Fastlane. Amount: {orderTotal}");
+                        await InsertOrderNoteAsync(order, $"The Order was partially refunded by PayPal Fastlane. Amount: {orderTotal}");
 
-                        if (_settings.DebugMode)
+                        if (_showDebugInfo)
                             await LogMessageAsync($"Order # {order.Id} is partially refunded in nopCommerce. Amount: {orderTotal}");
                     }
                     else if (_orderProcessingService.CanRefundOffline(order))
                     {
                         await _orderProcessingService.RefundOfflineAsync(order);
 
-                        await AddOrderNoteAsync(order, $"Order was refunded by PayPal Fastlane. Amount: {orderTotal}");
+                        await InsertOrderNoteAsync(order, $"Order was refunded by PayPal Fastlane. Amount: {orderTotal}");
 
-                        if (_settings.DebugMode)
+                        if (_showDebugInfo)
                             await LogMessageAsync($"Order # {order.Id} is refunded in nopCommerce.");
                     }
                 }
@@ -100,8 +100,8 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
     /// <param name="message">Message text.</param>
     protected async Task LogMessageAsync(string message)
     {
-        if (_settings.DebugMode && _logger != null)
-            await _logger.LogMessageAsync(message);
+        if (_showDebugInfo && _zendatraLogger != null)
+            await _zendatraLogger.LogMessageAsync(message);
     }
     #endregion
 }

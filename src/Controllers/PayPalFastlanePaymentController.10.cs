@@ -7,7 +7,6 @@ using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Data;
-using Nop.Services.Authentication.External;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Customers;
@@ -32,7 +31,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
     {
         if (fastlaneAddress == null)
         {
-            if (_enableLogging)
+            if (_showDebugInfo)
                 await _zendatraLogger.LogMessageAsync($"[ZENDATRA] ProcessAndSaveFastlaneAddressAsync — fastlaneAddress is null, exiting.");
             return false;
         }
@@ -47,7 +46,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             var country = await _countryService.GetCountryByIdAsync(countryIdVal);
             if (country == null)
             {
-                if (_enableLogging)
+                if (_showDebugInfo)
                     await _zendatraLogger.LogMessageAsync("[ZENDATRA] Country ID not found in nopCommerce: " + fastlaneAddress.CountryId);
                 return false;
             }
@@ -67,7 +66,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             var countryByCode = await _countryService.GetCountryByTwoLetterIsoCodeAsync(fastlaneAddress.CountryCode);
             if (countryByCode == null)
             {
-                if (_enableLogging)
+                if (_showDebugInfo)
                     await _zendatraLogger.LogMessageAsync("[ZENDATRA] ISO code not found in nopCommerce: " + fastlaneAddress.CountryCode);
                 return false;
             }
@@ -80,13 +79,13 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                     countryByCode.Id);
                 if (stateByCode != null)
                     resolvedStateId = stateByCode.Id;
-                else if (_enableLogging)
+                else if (_showDebugInfo)
                     await _zendatraLogger.LogMessageAsync("[ZENDATRA] StateCode not found: " + fastlaneAddress.StateCode + " for Country: " + fastlaneAddress.CountryCode);
             }
         }
         else
         {
-            if (_enableLogging)
+            if (_showDebugInfo)
                 await _zendatraLogger.LogMessageAsync($"[ZENDATRA] Neither CountryId nor CountryCode provided.");
             return false;
         }
@@ -127,7 +126,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
 
                 await _customerService.UpdateCustomerAsync(customer);
 
-                if (_enableLogging)
+                if (_showDebugInfo)
                     await _zendatraLogger.LogMessageAsync($"[ZENDATRA] Registered — reused existing {(isBillingAddress ? "billing" : "shipping")} Address ID {existingAddress.Id}");
             }
             else
@@ -142,7 +141,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
 
                 await _customerService.UpdateCustomerAsync(customer);
 
-                if (_enableLogging)
+                if (_showDebugInfo)
                     await _zendatraLogger.LogMessageAsync($"[ZENDATRA] Registered — created and linked new {(isBillingAddress ? "billing" : "shipping")} Address ID {newAddress.Id}");
             }
         }
@@ -163,7 +162,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
 
             await _customerService.UpdateCustomerAsync(customer);
 
-            if (_enableLogging)
+            if (_showDebugInfo)
                 await _zendatraLogger.LogMessageAsync($"[ZENDATRA] Guest — new {(isBillingAddress ? "billing" : "shipping")} Address ID {newAddress.Id}");
         }
         return true;

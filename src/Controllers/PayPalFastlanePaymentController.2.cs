@@ -15,7 +15,6 @@ using Nop.Services.Localization;
 using Nop.Services.Orders;
 using Nop.Services.Tax;
 using Nop.Web.Framework.Controllers;
-using static MelveVo.Plugin.Payments.PayPalFastlane.PluginLog;
 
 namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers;
 /// <summary>
@@ -36,7 +35,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             var customer = await _workContext.GetCurrentCustomerAsync();
             var store = await _storeContext.GetCurrentStoreAsync();
 
-            if (_detailedLoggingEnabled)
+            if (_showDebugInfo)
             {
                 await _zendatraLogger.LogMessageAsync("GetOrderTotals called with ShippingOption: " + request?.ShippingOption);
             }
@@ -56,12 +55,12 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             // Update shipping method if provided
             if (!string.IsNullOrEmpty(request?.ShippingOption))
             {
-                await UpdateShippingMethodAsync(cart, request.ShippingOption);
+                await ProcessShippingOption(cart, request.ShippingOption);
             }
 
             // Update selected payment method for fee calculation
             await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, 
-                PluginLog.SystemName, store.Id);
+                PayPalFastlaneDefaults.SystemName, store.Id);
 
             // Calculate order totals
             var response = new GetOrderTotalsResponse { Success = true };
@@ -72,28 +71,28 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
 
             // Subtotal
             var (subTotalDiscount, _, subTotalWithoutDiscount, _, _) = await _orderTotalCalculationService.GetShoppingCartSubTotalAsync(cart, includingTax);
-            response.Subtotal = await FormatPriceAsync(subTotalWithoutDiscount);
+            response.Subtotal = await GetEstimatedTaxFormattedAsync(subTotalWithoutDiscount);
             
             if (subTotalDiscount > decimal.Zero)
             {
-                response.SubTotalDiscount = "-" + await FormatPriceAsync(subTotalDiscount);
+                response.SubTotalDiscount = "-" + await GetEstimatedTaxFormattedAsync(subTotalDiscount);
             }
 
             // Shipping
             var shippingTotal = await _orderTotalCalculationService.GetShoppingCartShippingTotalAsync(cart);
             if (shippingTotal.HasValue)
             {
-                response.Shipping = await FormatShippingPriceAsync(shippingTotal.Value);
+                response.Shipping = await FormatPriceForWebhookAsync(shippingTotal.Value);
             }
 
             // Payment method additional fee
             var paymentMethodAdditionalFee = await _paymentService.GetAdditionalHandlingFeeAsync(cart, 
-                PluginLog.SystemName);
+                PayPalFastlaneDefaults.SystemName);
             if (paymentMethodAdditionalFee > decimal.Zero)
             {
                 var (paymentMethodAdditionalFeeExclTax, _) = await _taxService.GetPaymentMethodAdditionalFeeAsync(paymentMethodAdditionalFee, 
                     customer);
-                response.PaymentMethodAdditionalFee = await FormatPriceAsync(paymentMethodAdditionalFeeExclTax);
+                response.PaymentMethodAdditionalFee = await GetEstimatedTaxFormattedAsync(paymentMethodAdditionalFeeExclTax);
             }
 
             // Tax
@@ -103,12 +102,12 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             if (!_taxSettings.HideTaxInOrderSummary || taxDisplayType != TaxDisplayType.IncludingTax)
             {
                 // Calculate actual tax for initial display
-                var (taxAmount, _) = await CalculateTaxAsync(cart);
+                var (taxAmount, _) = await GetTaxAsync(cart);
 
                 if (taxAmount != decimal.Zero || !_taxSettings.HideZeroTax)
                 {
                     displayTax = true;
-                    taxTotal = await FormatPriceAsync(taxAmount);
+                    taxTotal = await GetEstimatedTaxFormattedAsync(taxAmount);
                 }
             }
 
@@ -122,7 +121,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             // Order discount
             if (orderTotalDiscountAmount > decimal.Zero)
             {
-                response.OrderTotalDiscount = "-" + await FormatPriceAsync(orderTotalDiscountAmount);
+                response.OrderTotalDiscount = "-" + await GetEstimatedTaxFormattedAsync(orderTotalDiscountAmount);
             }
 
             // Gift cards
@@ -139,8 +138,8 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                         response.GiftCards.Add(new GiftCardDto
                         {
                             CouponCode = gc.GiftCard.GiftCardCouponCode,
-                            Amount = "-" + await FormatPriceAsync(gc.AmountCanBeUsed),
-                            Remaining = await FormatPriceAsync(remainingAmountBase)
+                            Amount = "-" + await GetEstimatedTaxFormattedAsync(gc.AmountCanBeUsed),
+                            Remaining = await GetEstimatedTaxFormattedAsync(remainingAmountBase)
                         });
                     }
                 }
@@ -150,13 +149,13 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             if (redeemedRewardPoints > 0)
             {
                 response.RedeemedRewardPoints = redeemedRewardPoints;
-                response.RedeemedRewardPointsAmount = "-" + await FormatPriceAsync(redeemedRewardPointsAmount);
+                response.RedeemedRewardPointsAmount = "-" + await GetEstimatedTaxFormattedAsync(redeemedRewardPointsAmount);
             }
 
             // Order total
             if (orderTotal.HasValue)
             {
-                response.Total = await FormatPriceAsync(orderTotal.Value);
+                response.Total = await GetEstimatedTaxFormattedAsync(orderTotal.Value);
                 
                 // Calculate reward points to be earned from this purchase
                 if (_rewardPointsSettings.Enabled && _rewardPointsSettings.PointsForPurchases_Amount > decimal.Zero)
@@ -172,7 +171,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                 }
             }
 
-            if (_detailedLoggingEnabled)
+            if (_showDebugInfo)
             {
                 await _zendatraLogger.LogMessageAsync($"GetOrderTotals returning: Subtotal={response.Subtotal}, Shipping={response.Shipping}, Tax={response.Tax}, DisplayTax={response.DisplayTax}, Total={response.Total}");
             }
@@ -203,7 +202,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             var customer = await _workContext.GetCurrentCustomerAsync();
             var store = await _storeContext.GetCurrentStoreAsync();
 
-            if (_detailedLoggingEnabled)
+            if (_showDebugInfo)
             {
                 await _zendatraLogger.LogMessageAsync($"SaveShippingAddress called");
             }
@@ -218,7 +217,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             }
 
             // Save or update shipping address
-            var success = await SaveOrUpdateAddressAsync(customer, request.ShippingAddress, request.Email, false);
+            var success = await ProcessAndSaveFastlaneAddressAsync(request.ShippingAddress, customer, request.Email, false);
             
             if (!success)
             {
@@ -229,7 +228,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                 });
             }
 
-            if (_detailedLoggingEnabled)
+            if (_showDebugInfo)
             {
                 await _zendatraLogger.LogMessageAsync($"Shipping address saved successfully. Customer ShippingAddressId: {customer.ShippingAddressId}");
             }
@@ -260,7 +259,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             var customer = await _workContext.GetCurrentCustomerAsync();
             var store = await _storeContext.GetCurrentStoreAsync();
 
-            if (_detailedLoggingEnabled)
+            if (_showDebugInfo)
             {
                 await _zendatraLogger.LogMessageAsync($"SaveBillingAddress called. SameAsShipping: {request?.SameAsShipping}");
             }
@@ -273,7 +272,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                     customer.BillingAddressId = customer.ShippingAddressId;
                     await _customerService.UpdateCustomerAsync(customer);
                     
-                    if (_detailedLoggingEnabled)
+                    if (_showDebugInfo)
                     {
                         await _zendatraLogger.LogMessageAsync($"Using shipping address as billing. BillingAddressId: {customer.BillingAddressId}");
                     }
@@ -282,7 +281,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             else if (request?.BillingAddress != null)
             {
                 // Save or update billing address
-                var success = await SaveOrUpdateAddressAsync(customer, request.BillingAddress, request.Email, true);
+                var success = await ProcessAndSaveFastlaneAddressAsync(request.BillingAddress, customer, request.Email, true);
                 
                 if (!success)
                 {
@@ -293,7 +292,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                     });
                 }
 
-                if (_detailedLoggingEnabled)
+                if (_showDebugInfo)
                 {
                     await _zendatraLogger.LogMessageAsync($"Billing address saved successfully. Customer BillingAddressId: {customer.BillingAddressId}");
                 }
@@ -306,7 +305,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                     customer.BillingAddressId = customer.ShippingAddressId;
                     await _customerService.UpdateCustomerAsync(customer);
                     
-                    if (_detailedLoggingEnabled)
+                    if (_showDebugInfo)
                     {
                         await _zendatraLogger.LogMessageAsync($"No billing address provided, using shipping as fallback. BillingAddressId: {customer.BillingAddressId}");
                     }

@@ -6,7 +6,6 @@ using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Directory;
-using Nop.Core.Domain.Logging;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Shipping;
@@ -48,13 +47,13 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
     {
         try
         {
-            var customer = await acb.GetCurrentCustomerAsync();
-            var store = await acc.GetCurrentStoreAsync();
+            var customer = await _workContext.GetCurrentCustomerAsync();
+            var store = await _storeContext.GetCurrentStoreAsync();
 
 
-            if (ac)
+            if (_showDebugInfo)
             {
-                await ad.LogMessageAsync("Controller.SavePickupPoint: PickupPointId=" + request?.PickupPointValue);
+                await _zendatraLogger.LogMessageAsync("Controller.SavePickupPoint: PickupPointId=" + request?.PickupPointValue);
             }
 
 
@@ -63,26 +62,26 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                 return Json(new SaveAddressResponse { Success = false, Error = "Pickup point required" });
             }
 
-            var cart = await aby.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
+            var cart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
             if (!cart.Any())
             {
                 return Json(new SaveAddressResponse { Success = false, Error = "Cart is empty" });
             }
 
             // Apply selected pickup point to session for totals calculation
-            await ApplyShippingMethodFromPaypalAsync(cart, request.PickupPointValue);
+            await ProcessShippingOption(cart, request.PickupPointValue);
 
-            if (ac)
+            if (_showDebugInfo)
             {
-                await ad.LogMessageAsync("Controller.SavePickupPoint: SUCCESS");
+                await _zendatraLogger.LogMessageAsync("Controller.SavePickupPoint: SUCCESS");
             }
 
             return Json(new SaveAddressResponse { Success = true });
         }
         catch (Exception ex)
         {
-            await r.ErrorAsync("PayPal SavePickupPoint error", ex);
-            return Json(new SaveAddressResponse { Success = false, Error = await GetFriendlyPayPalErrorMessageAsync() });
+            await _logger.ErrorAsync("PayPal SavePickupPoint error", ex);
+            return Json(new SaveAddressResponse { Success = false, Error = await GetErrorMessageAsync() });
         }
     }
 
@@ -96,16 +95,16 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
     [CheckAccessClosedStore(false)]
     public async Task<IActionResult> PlaceAccordionOrder([FromBody] PlaceAccordionOrderRequest request)
     {
-        var customer = await acb.GetCurrentCustomerAsync();
-        var store = await acc.GetCurrentStoreAsync();
+        var customer = await _workContext.GetCurrentCustomerAsync();
+        var store = await _storeContext.GetCurrentStoreAsync();
 
-        if (ac)
+        if (_showDebugInfo)
         {
-            await ad.LogMessageAsync("Controller.PlaceAccordionOrder");
+            await _zendatraLogger.LogMessageAsync("Controller.PlaceAccordionOrder");
         }
 
         // Reload cart from DB (source of truth)
-        var cart = await aby.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
+        var cart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
         if (!cart.Any())
         {
             return Json(new PlaceOrderResponse { Success = false, Error = "Cart is empty" });
@@ -114,7 +113,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
         try
         {
             // Revalidate min order subtotal BEFORE placing
-            if (!await abs.ValidateMinOrderSubtotalAmountAsync(cart))
+            if (!await _orderProcessingService.ValidateMinOrderSubtotalAmountAsync(cart))
             {
                 return Json(new PlaceOrderResponse { Success = false, Error = "Minimum order amount not met." });
             }
@@ -123,27 +122,27 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             {
                 return Json(new PlaceOrderResponse { Success = false, Error = "Payment token is required." });
             }
-            await s.HttpContext.Session.SetAsync(PayPalFastlaneDefaults.PaymentToken, request.PaymentToken);
+            await _httpContextAccessor.HttpContext.Session.SetAsync(PayPalFastlaneDefaults.PaymentToken, request.PaymentToken);
 
             //store token on the customer for persistence
-            await abu.SaveAttributeAsync(customer, PayPalFastlaneDefaults.PaymentToken, request.PaymentToken, store.Id);
+            await _genericAttributeService.SaveAttributeAsync(customer, PayPalFastlaneDefaults.PaymentToken, request.PaymentToken, store.Id);
 
             //save selected payment method
-            await abu.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
+            await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PayPalFastlaneDefaults.SystemName, store.Id);
 
             // Apply selected shipping method to session for totals calculation
             if (!string.IsNullOrEmpty(request.ShippingMethodId))
             {
-                await ApplyShippingMethodFromPaypalAsync(cart, request.ShippingMethodId);
+                await ProcessShippingOption(cart, request.ShippingMethodId);
             }
 
             // Reset shipping address to billing address if using pickup point
-            var pickupPoint = await abu.GetAttributeAsync<PickupPoint>(customer, NopCustomerDefaults.SelectedPickupPointAttribute, store.Id);
-            if (t.AllowPickupInStore && pickupPoint != null)
+            var pickupPoint = await _genericAttributeService.GetAttributeAsync<PickupPoint>(customer, NopCustomerDefaults.SelectedPickupPointAttribute, store.Id);
+            if (_shippingSettings.AllowPickupInStore && pickupPoint != null)
             {
                 //reset shipp add to bill
                 customer.ShippingAddressId = null;
-                await abn.UpdateCustomerAsync(customer);
+                await _customerService.UpdateCustomerAsync(customer);
             }
 
             // Place order
@@ -151,21 +150,21 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             {
                 StoreId = store.Id,
                 CustomerId = customer.Id,
-                PaymentMethodSystemName = PluginLog.SystemName,
+                PaymentMethodSystemName = PayPalFastlaneDefaults.SystemName,
                 OrderGuid = Guid.NewGuid()
             };
 
-            var placeOrderResult = await abs.PlaceOrderAsync(processPaymentRequest);
+            var placeOrderResult = await _orderProcessingService.PlaceOrderAsync(processPaymentRequest);
 
             if (placeOrderResult.Success)
             {
-                await abs.SetProcessPaymentRequestAsync(null, false);
+                await _orderProcessingService.SetProcessPaymentRequestAsync(null, false);
 
                 var completedUrl = Url.RouteUrl("CheckoutCompleted", new { orderId = placeOrderResult.PlacedOrder.Id });
 
-                if (ac)
+                if (_showDebugInfo)
                 {
-                    await ad.LogMessageAsync($"Controller.PlaceAccordionOrder: SUCCESS OrderId={placeOrderResult.PlacedOrder.Id}");
+                    await _zendatraLogger.LogMessageAsync($"Controller.PlaceAccordionOrder: SUCCESS OrderId={placeOrderResult.PlacedOrder.Id}");
                 }
 
                 return Json(new PlaceOrderResponse { Success = true, RedirectUrl = completedUrl });
@@ -174,17 +173,17 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             // Failure
             var errorMsg = string.Join("; ", placeOrderResult.Errors);
 
-            if (ac)
+            if (_showDebugInfo)
             {
-                await ad.LogMessageAsync("Controller.PlaceAccordionOrder: FAILED -> " + errorMsg);
+                await _zendatraLogger.LogMessageAsync("Controller.PlaceAccordionOrder: FAILED -> " + errorMsg);
             }
 
             return Json(new PlaceOrderResponse { Success = false, Error = errorMsg });
         }
         catch (Exception ex)
         {
-            await r.ErrorAsync("PayPal PlaceOrder failed", ex);
-            return Json(new PlaceOrderResponse { Success = false, Error = await GetFriendlyPayPalErrorMessageAsync() });
+            await _logger.ErrorAsync("PayPal PlaceOrder failed", ex);
+            return Json(new PlaceOrderResponse { Success = false, Error = await GetErrorMessageAsync() });
         }
     }
 
@@ -249,7 +248,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
     /// <returns></returns>
     private async Task InsertOrderNoteAsync(Order order, string note)
     {
-        await _orderNoteService.InsertOrderNoteAsync(new OrderNote
+        await _orderService.InsertOrderNoteAsync(new OrderNote
         {
             OrderId = order.Id,
             Note = note,
@@ -265,7 +264,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
     /// <returns></returns>
     private async Task<string> GetEstimatedTaxFormattedAsync(decimal price)
     {
-        var workingCurrency = await acb.GetWorkingCurrencyAsync();
+        var workingCurrency = await _workContext.GetWorkingCurrencyAsync();
         var tax = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(price, workingCurrency);
 
         var formattedAmount = await _priceFormatter.FormatPriceAsync(tax, true, false);

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.PayPalFastlane.Infrastructure;
 using MelveVo.Plugin.Payments.PayPalFastlane.Models;
 using MelveVo.Plugin.Payments.PayPalFastlane.Services;
-using MelveVo.Plugin.Payments.PayPalFastlane.Validators;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Nop.Core;
@@ -40,7 +39,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
             if (order == null && !string.IsNullOrWhiteSpace(invoiceId) && Guid.TryParse(invoiceId, out var invoiceGuid))
                 order = await _orderService.GetOrderByGuidAsync(invoiceGuid);
 
-            if (order == null || !PluginLog.SystemName.Equals(order.PaymentMethodSystemName, StringComparison.InvariantCultureIgnoreCase))
+            if (order == null || !PayPalFastlaneDefaults.SystemName.Equals(order.PaymentMethodSystemName, StringComparison.InvariantCultureIgnoreCase))
                 return null;
 
             return order;
@@ -49,6 +48,16 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
         private async Task<string> ReadShippingResourceAsync()
         {
             return await _localizationService.GetResourceAsync("MelveVo.FastlaneACDC.Shipping.Estimate.Desc");
+        }
+
+        private async Task<string> GetErrorMessageAsync()
+        {
+            return await _localizationService.GetResourceAsync("Plugins.Payments.PayPalFastlane.Error.General");
+        }
+
+        private Task<string> GetBase64EncodedStringAsync(string text)
+        {
+            return Task.FromResult(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(text ?? string.Empty)));
         }
     }
 }

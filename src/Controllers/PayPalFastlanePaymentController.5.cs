@@ -16,8 +16,6 @@ using Nop.Services.Payments;
 using Nop.Services.Plugins;
 using Nop.Services.Security;
 using Nop.Services.Shipping;
-using Nop.Web.Controllers;
-using Nop.Web.Areas.Admin.Models.Orders;
 using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
@@ -44,7 +42,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
                 if (_showDebugInfo)
                 {
                     debug.AppendLine($"Empty shippingoption - clearing any selected shipping option.");
-                    await WriteLogAsync(debug.ToString());
+                    await InfoTrace(debug.ToString());
                 }
 
                 // Clear selected shipping option
@@ -72,7 +70,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
                 if (string.IsNullOrEmpty(splittedOptionName) || string.IsNullOrEmpty(splittedOptionValue))
                 {
                     debug.AppendLine($"first or second string of split is NULL");
-                    await WriteLogAsync(debug.ToString());
+                    await InfoTrace(debug.ToString());
 
                     await _genericAttributeService.SaveAttributeAsync<ShippingOption>(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, null, store.Id);
                     return true;
@@ -85,7 +83,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
                     if (pickupPoint.Length != 2)
                     {
                         debug.AppendLine($"Pickup point selection invalid.");
-                        await WriteLogAsync(debug.ToString());
+                        await InfoTrace(debug.ToString());
                         await _genericAttributeService.SaveAttributeAsync<ShippingOption>(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, null, store.Id);
                         await _genericAttributeService.SaveAttributeAsync<PickupPoint>(customer, NopCustomerDefaults.SelectedPickupPointAttribute, null, store.Id);
                         return true;
@@ -94,7 +92,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
                     if (string.IsNullOrEmpty(pickupPoint[0]) || string.IsNullOrEmpty(pickupPoint[1]))
                     {
                         debug.AppendLine($"Pick-up point parameters name and or value missing.");
-                        await WriteLogAsync(debug.ToString());
+                        await InfoTrace(debug.ToString());
                         await _genericAttributeService.SaveAttributeAsync<ShippingOption>(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, null, store.Id);
                         await _genericAttributeService.SaveAttributeAsync<PickupPoint>(customer, NopCustomerDefaults.SelectedPickupPointAttribute, null, store.Id);
                         return true;
@@ -110,7 +108,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
 
                     if (pickUpPoint == null)
                     {
-                        await WriteLogAsync(debug.ToString());
+                        await InfoTrace(debug.ToString());
                         return false;
                     }
 
@@ -125,7 +123,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
 
                     await _genericAttributeService.SaveAttributeAsync<PickupPoint>(customer, NopCustomerDefaults.SelectedPickupPointAttribute, pickUpPoint, store.Id);
 
-                    await WriteLogAsync(debug.ToString());
+                    await InfoTrace(debug.ToString());
 
                     return false;
                 }
@@ -169,14 +167,14 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
                     debug.AppendLine($"Unable to process selected option");
                     // nothing found => remove selection and continue without error
                     await _genericAttributeService.SaveAttributeAsync<ShippingOption>(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, null, store.Id);
-                    await WriteLogAsync(debug.ToString());
+                    await InfoTrace(debug.ToString());
                     return true;
                 }
 
                 debug.AppendLine($"Selected shipping option: {chosenShippingOption.Name}");
                 // found => save it as selected shipping option for the customer
                 await _genericAttributeService.SaveAttributeAsync<ShippingOption>(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, chosenShippingOption, store.Id);
-                await WriteLogAsync(debug.ToString());
+                await InfoTrace(debug.ToString());
 
                 return false;
 
@@ -184,7 +182,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
             else
             {
                 debug.AppendLine($"Selection wrongfull split sequence");
-                await WriteLogAsync(debug.ToString());
+                await InfoTrace(debug.ToString());
 
                 await _genericAttributeService.SaveAttributeAsync<ShippingOption>(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, null, store.Id);
             }

@@ -1,11 +1,9 @@
-using MelveVo.Plugin.Payments.PayPalFastlane.Factories;
 using MelveVo.Plugin.Payments.PayPalFastlane.Models;
 using MelveVo.Plugin.Payments.PayPalFastlane.Services;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Nop.Core;
-using Nop.Core.Domain.Cms;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
@@ -24,7 +22,6 @@ using Nop.Services.Shipping;
 using Nop.Services.Stores;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
-using Nop.Web.Models.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,16 +31,19 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
 {
     public partial class PayPalFastlanePaymentController : BasePaymentController
     {
-        public async Task<IActionResult> GetShippingMethods(GetShippingMethodsRequest request)
+        [HttpPost]
+        [CheckAccessPublicStoreAttribute(ignore: false)]
+        [CheckAccessClosedStoreAttribute(ignore: false)]
+        public async Task<IActionResult> GetShippingMethods([FromBody] GetShippingMethodsRequest request)
         {
             try
             {
                 var currentCustomer = await _workContext.GetCurrentCustomerAsync();
                 var currentStore = await _storeContext.GetCurrentStoreAsync();
 
-                if (_debug)
+                if (_showDebugInfo)
                 {
-                    await _logger.LogMessageAsync($"GetShippingMethods Method Called. Request: {JsonConvert.SerializeObject(request)}");
+                    await _zendatraLogger.LogMessageAsync($"GetShippingMethods Method Called. Request: {JsonConvert.SerializeObject(request)}");
                 }
 
                 var cart = await _shoppingCartService.GetShoppingCartAsync(currentCustomer, ShoppingCartType.ShoppingCart, currentStore.Id);
@@ -59,7 +59,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
                     shippingAddress = await _addressService.GetAddressByIdAsync(currentCustomer.ShippingAddressId.Value);
 
                 if (shippingAddress==null && request?.ShippingAddress!=null)
-                    shippingAddress = await MapAddressAsync(request.ShippingAddress);
+                    shippingAddress = await MapToAddress(request.ShippingAddress);
 
                 if (shippingAddress==null)
                 {
@@ -72,9 +72,9 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
                 {
                     var errors = string.Join(" ", shippingOptionsResponse.Errors);
 
-                    if (_debug)
+                    if (_showDebugInfo)
                     {
-                        await _logger.LogMessageAsync($"[DEBUG]: ShippingOptions has errors: {errors}");
+                        await _zendatraLogger.LogMessageAsync($"[DEBUG]: ShippingOptions has errors: {errors}");
                     }
 
                     return Json(new GetShippingMethodsResponse { Success = false, Error = errors});
@@ -82,9 +82,9 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
 
                 await _genericAttributeService.SaveAttributeAsync(currentCustomer, NopCustomerDefaults.OfferedShippingOptionsAttribute, shippingOptionsResponse.ShippingOptions.ToList(), currentStore.Id);
 
-                if (_debug)
+                if (_showDebugInfo)
                 {
-                    await _logger.LogMessageAsync($"[DEBUG]: ShippingOptions: {JsonConvert.SerializeObject(shippingOptionsResponse.ShippingOptions)}");
+                    await _zendatraLogger.LogMessageAsync($"[DEBUG]: ShippingOptions: {JsonConvert.SerializeObject(shippingOptionsResponse.ShippingOptions)}");
                 }
 
                 var methods = new List<ShippingMethodDto>();
@@ -97,7 +97,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
 
                     var grossPrice = response.grossPrice;
 
-                    var formattedPrice = await FormatShippingPriceAsync(grossPrice);
+                    var formattedPrice = await FormatPriceForWebhookAsync(grossPrice);
 
                     methods.Add(new ShippingMethodDto
                     {
@@ -105,25 +105,25 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
                         Description = option.Description,
                         Fee = formattedPrice,
                         SystemName = option.ShippingRateComputationMethodSystemName,
-                        Value = $"{option.Name}: {option.ShippingRateComputationMethodSystemName}"
+                        Value = $"{option.Name} || {option.ShippingRateComputationMethodSystemName}"
                     });
                 }
 
-                if (_debug)
+                if (_showDebugInfo)
                 {
                     var sb = new System.Text.StringBuilder();
                     sb.AppendLine($"[DEBUG]: ShippingMethods Count: {methods.Count}");
                     sb.AppendLine(JsonConvert.SerializeObject(methods));
-                    await _logger.LogMessageAsync(sb.ToString());
+                    await _zendatraLogger.LogMessageAsync(sb.ToString());
                 }
 
                 return Json(new GetShippingMethodsResponse { Success = true, ShippingMethods = methods});
             }
             catch (Exception ex)
             {
-                await _nopLogger.ErrorAsync("GetShippingMethods failed", ex);
+                await _logger.ErrorAsync("GetShippingMethods failed", ex);
 
-                return Json(new GetShippingMethodsResponse { Success = false, Error = await GetInternalErrorMessageAsync() });
+                return Json(new GetShippingMethodsResponse { Success = false, Error = await GetErrorMessageAsync() });
             }
         }
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
-using MelveVo.Plugin.Payments.PayPalFastlane.Models.Configuration;
 using MelveVo.Plugin.Payments.PayPalFastlane.Models.Fastlane;
 using MelveVo.Plugin.Payments.PayPalFastlane.Services;
 using Microsoft.AspNetCore.Mvc;
@@ -17,7 +16,6 @@ using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Customers;
 using Nop.Services.Directory;
-using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Messages;
@@ -26,13 +24,10 @@ using Nop.Services.Payments;
 using Nop.Services.Plugins;
 using Nop.Services.Security;
 using Nop.Services.Shipping;
-using Nop.Services.Shipping.Date;
 using Nop.Services.Shipping.Pickup;
-using Nop.Services.Shipping.Tracking;
 using Nop.Services.Stores;
 using Nop.Services.Tax;
 using Nop.Web.Framework.Controllers;
-using Nop.Web.Factories;
 
 namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
 {
@@ -50,8 +45,8 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
             if (shippingRateComputationMethods.Count(method => string.Equals(method.PluginDescriptor.SystemName, shippingRateComputationMethodSystemName, StringComparison.OrdinalIgnoreCase)) > 0)
                 return shippingRateComputationMethodSystemName;
 
-            if (shippingRateComputationMethods.Count(method => string.Equals(method.PluginDescriptor.SystemName, Defaults.InStorePickupSystemName, StringComparison.OrdinalIgnoreCase)) > 0)
-                return Defaults.InStorePickupSystemName;
+            if (shippingRateComputationMethods.Count(method => string.Equals(method.PluginDescriptor.SystemName, PayPalFastlaneDefaults.InStorePickupSystemName, StringComparison.OrdinalIgnoreCase)) > 0)
+                return PayPalFastlaneDefaults.InStorePickupSystemName;
 
             return shippingRateComputationMethodSystemName;
         }
@@ -67,38 +62,38 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
             var authorizationResource = webhookEvent?.Resource;
             if (authorizationResource == null)
             {
-                if (!_logEnabled)
+                if (!_showDebugInfo)
                     return;
 
-                await LogAsync($"{Defaults.SystemName}. Webhook result without resource");
+                await InfoTrace($"{PayPalFastlaneDefaults.SystemName}. Webhook result without resource");
                 return;
             }
 
-            if (_logEnabled)
+            if (_showDebugInfo)
             {
-                await LogAsync(
-                    $"{Defaults.SystemName}. Webhook result. Id: {authorizationResource.Id}, Status: {authorizationResource.Status}, Custom id: {authorizationResource.CustomId}");
+                await InfoTrace(
+                    $"{PayPalFastlaneDefaults.SystemName}. Webhook result. Id: {authorizationResource.Id}, Status: {authorizationResource.Status}, Custom id: {authorizationResource.CustomId}");
             }
 
-            var order = await GetOrderAsync(authorizationResource.CustomId, authorizationResource.InvoiceId);
+            var order = await ResolveWebhookOrderAsync(authorizationResource.CustomId, authorizationResource.InvoiceId);
             if (order == null)
             {
-                if (_logEnabled)
-                    await LogAsync($"{Defaults.SystemName}. Webhook result. Order was not found. Custom id: {authorizationResource.CustomId}");
+                if (_showDebugInfo)
+                    await InfoTrace($"{PayPalFastlaneDefaults.SystemName}. Webhook result. Order was not found. Custom id: {authorizationResource.CustomId}");
 
                 return;
             }
 
-            await SetPayPalCustomerIdAsync(order, $"Webhook result status: {authorizationResource.Status}, response: {rawRequestString}");
+            await InsertOrderNoteAsync(order, $"Webhook result status: {authorizationResource.Status}, response: {rawRequestString}");
 
             switch (authorizationResource.Status?.ToLowerInvariant())
             {
                 case "created":
                     if (decimal.TryParse(authorizationResource.Amount?.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out var authorizationTotal))
                     {
-                        var (orderTotalInCurrentCurrency, _) = await _currencyService.ConvertOrderAmountAsync(
+                        var (orderTotalInCurrentCurrency, _) = await _payPalService.ConvertOrderAmountAsync(
                             order.OrderTotal,
-                            _catalogSettings.SupportMultiCurrency,
+                            _paypalPaymentSettings.SupportMultiCurrency,
                             order);
                         if (Math.Round(authorizationTotal, 2) == Math.Round(orderTotalInCurrentCurrency, 2) && _orderProcessingService.CanMarkOrderAsAuthorized(order))
                         {
@@ -107,8 +102,8 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
                             await _orderService.UpdateOrderAsync(order);
                             await _orderProcessingService.MarkAsAuthorizedAsync(order);
 
-                            if (_logEnabled)
-                                await LogAsync($"{Defaults.SystemName}. Order #{order.Id}. Marked as authorized via Fastlane.");
+                            if (_showDebugInfo)
+                                await InfoTrace($"{PayPalFastlaneDefaults.SystemName}. Order #{order.Id}. Marked as authorized via Fastlane.");
                         }
                     }
 
@@ -121,8 +116,8 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
                     order.OrderStatus = OrderStatus.Pending;
                     await _orderService.UpdateOrderAsync(order);
                     await _orderProcessingService.CheckOrderStatusAsync(order);
-                    if (_logEnabled)
-                        await LogAsync($"{Defaults.SystemName}. Order #{order.Id}. Captured via Fastlane. Status: {authorizationResource.Status}");
+                    if (_showDebugInfo)
+                        await InfoTrace($"{PayPalFastlaneDefaults.SystemName}. Order #{order.Id}. Captured via Fastlane. Status: {authorizationResource.Status}");
 
                     break;
 
@@ -134,8 +129,8 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
                         await _orderService.UpdateOrderAsync(order);
                         await _orderProcessingService.VoidOfflineAsync(order);
 
-                        if (_logEnabled)
-                            await LogAsync($"{Defaults.SystemName}. Order #{order.Id}. Marked as voided via Fastlane.");
+                        if (_showDebugInfo)
+                            await InfoTrace($"{PayPalFastlaneDefaults.SystemName}. Order #{order.Id}. Marked as voided via Fastlane.");
                     }
 
                     break;

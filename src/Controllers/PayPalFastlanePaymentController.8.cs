@@ -28,33 +28,33 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
 
         if (capture == null)
         {
-            if (_payPalFastlanePaymentSettings.DebugMode)
-                await LogDebugAsync("PayPal Fastlane webhook ignored - resource is null.");
+            if (_showDebugInfo)
+                await InfoTrace("PayPal Fastlane webhook ignored - resource is null.");
             return;
         }
 
-        if (_payPalFastlanePaymentSettings.DebugMode)
+        if (_showDebugInfo)
         {
-            await LogDebugAsync(
+            await InfoTrace(
                 $"PayPal Fastlane webhook received. ID: {capture.Id}, Status: {capture.Status}, CustomId: {capture.CustomId}");
         }
 
-        var order = await GetOrderByCustomIdAsync(capture.CustomId, capture.InvoiceId);
+        var order = await ResolveWebhookOrderAsync(capture.CustomId, capture.InvoiceId);
 
         if (order == null)
         {
-            if (_payPalFastlanePaymentSettings.DebugMode)
-                await LogDebugAsync($"PayPal Fastlane webhook: order not found for custom_id {capture.CustomId}");
+            if (_showDebugInfo)
+                await InfoTrace($"PayPal Fastlane webhook: order not found for custom_id {capture.CustomId}");
             return;
         }
 
-        await SaveNoteAsync(order,
+        await InsertOrderNoteAsync(order,
             $"PayPal Fastlane webhook received. " +
             $"Status: {capture.Status}. Details: {rawRequestString}");
 
         try
         {
-            if (await _payPalFastlaneHelper.AddPaymentDetailsToOrderAsync(
+            if (await _payPalService.AddPaymentDetailsToOrderAsync(
                 order,
                 capture.ProcessorResponse,
                 capture.SupplementaryData?.RelatedIds?.OrderId))
@@ -80,9 +80,9 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                         CultureInfo.InvariantCulture,
                         out var capturedAmount))
                 {
-                    var (orderTotal, _) = await _payPalFastlaneHelper.ConvertOrderAmountAsync(
+                    var (orderTotal, _) = await _payPalService.ConvertOrderAmountAsync(
                         order.OrderTotal,
-                        _primaryCurrencySettings.SupportMultiCurrency,
+                        _paypalPaymentSettings.SupportMultiCurrency,
                         order);
 
                     if (Math.Round(capturedAmount, 2) == Math.Round(orderTotal, 2))
@@ -95,8 +95,8 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
 
                             await _orderProcessingService.MarkOrderAsPaidAsync(order);
 
-                            if (_payPalFastlanePaymentSettings.DebugMode)
-                                await LogDebugAsync($"PayPal Fastlane webhook: order {order.Id} marked as paid.");
+                            if (_showDebugInfo)
+                                await InfoTrace($"PayPal Fastlane webhook: order {order.Id} marked as paid.");
                         }
                     }
                     else
@@ -106,10 +106,10 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                             $"order total ({orderTotal}) for order {order.Id}.";
 
                         await _logger.ErrorAsync(mismatchMessage);
-                        await SaveNoteAsync(order, mismatchMessage);
+                        await InsertOrderNoteAsync(order, mismatchMessage);
 
-                        if (_payPalFastlanePaymentSettings.DebugMode)
-                            await LogDebugAsync("Amount mismatch. " + mismatchMessage);
+                        if (_showDebugInfo)
+                            await InfoTrace("Amount mismatch. " + mismatchMessage);
                     }
                 }
                 break;
@@ -124,8 +124,8 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
 
                 await _orderProcessingService.CheckOrderStatusAsync(order);
 
-                if (_payPalFastlanePaymentSettings.DebugMode)
-                    await LogDebugAsync($"PayPal Fastlane webhook: order {order.Id} is pending. Status: {capture.Status}");
+                if (_showDebugInfo)
+                    await InfoTrace($"PayPal Fastlane webhook: order {order.Id} is pending. Status: {capture.Status}");
                 break;
 
             case "refunded":
@@ -133,8 +133,8 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                 {
                     await _orderProcessingService.RefundOfflineAsync(order);
 
-                    if (_payPalFastlanePaymentSettings.DebugMode)
-                        await LogDebugAsync($"PayPal Fastlane webhook: order {order.Id} refunded offline.");
+                    if (_showDebugInfo)
+                        await InfoTrace($"PayPal Fastlane webhook: order {order.Id} refunded offline.");
                 }
                 break;
         }

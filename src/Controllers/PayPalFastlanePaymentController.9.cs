@@ -23,8 +23,8 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
         var webhookEvent = Newtonsoft.Json.JsonConvert.DeserializeObject<WebhookEvent>(rawRequestString);
         var sale = Newtonsoft.Json.JsonConvert.DeserializeObject<Sale>(webhookEvent.Resource.ToString());
 
-        if (_isDebugMode)
-            await LogWebhookMessage($"PayPal Fastlane webhook received for Order {sale.InvoiceNumber} - Status: {sale.State}");
+        if (_showDebugInfo)
+            await InfoTrace($"PayPal Fastlane webhook received for Order {sale.InvoiceNumber} - Status: {sale.State}");
 
         if (!string.IsNullOrEmpty(sale.BillingAgreementId))
         {
@@ -33,12 +33,12 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
         }
         else if (string.IsNullOrWhiteSpace(sale.InvoiceNumber))
         {
-            if (_isDebugMode)
-                await LogWebhookMessage("PayPal Fastlane webhook received without an invoice number; event ignored.");
+            if (_showDebugInfo)
+                await InfoTrace("PayPal Fastlane webhook received without an invoice number; event ignored.");
         }
         else
         {
-            var order = await GetOrderByInvoiceNumberAsync(sale.InvoiceNumber, null);
+            var order = await ResolveWebhookOrderAsync(sale.InvoiceNumber, null);
             if (order == null)
             {
                 await _logger.ErrorAsync(
@@ -46,7 +46,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                 return;
             }
 
-            await AddNoteToOrder(order, $"PayPal Fastlane webhook received - Status: {sale.State}, Transaction Status: {rawRequestString}");
+            await InsertOrderNoteAsync(order, $"PayPal Fastlane webhook received - Status: {sale.State}, Transaction Status: {rawRequestString}");
 
             switch (sale.State?.ToLowerInvariant())
             {
@@ -54,8 +54,8 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                     {
                         decimal.TryParse(sale.Amount?.Total, NumberStyles.Any, CultureInfo.InvariantCulture,
                             out var webhookTotal);
-                        var orderTotal = (await _currencyService.ConvertOrderAmountAsync(order.OrderTotal,
-                            _catalogSettings.SupportMultiCurrency, order)).amount;
+                        var orderTotal = (await _payPalService.ConvertOrderAmountAsync(order.OrderTotal,
+                            _paypalPaymentSettings.SupportMultiCurrency, order)).amount;
     
                         if (Math.Round(webhookTotal, 2) == Math.Round(orderTotal, 2))
                         {
@@ -72,7 +72,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                             var error =
                                 $"PayPal Fastlane webhook amount mismatch. Webhook: {webhookTotal}, Order: {orderTotal}, Order ID: {order.Id}";
                             await _logger.ErrorAsync(error);   
-                            await AddNoteToOrder(order, error);
+                            await InsertOrderNoteAsync(order, error);
                         }
                         break;
                     }
@@ -80,7 +80,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                     {
                         var message =
                             $"PayPal Fastlane webhook - payment declined{(sale.FmfDetails != null ? $" ({sale.FmfDetails.Name}) {sale.FmfDetails.Description}" : "")}";
-                        await AddNoteToOrder(order, message);
+                        await InsertOrderNoteAsync(order, message);
                         await _logger.ErrorAsync($"PayPal Fastlane: {message}");
                         break;
                     }

@@ -1,7 +1,6 @@
 using MelveVo.Plugin.Payments.PayPalFastlane.Models;
 using MelveVo.Plugin.Payments.PayPalFastlane.Models.Fastlane;
 using MelveVo.Plugin.Payments.PayPalFastlane.Services;
-using MelveVo.Plugin.Payments.PayPalFastlane.Validators;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
@@ -34,8 +33,6 @@ using Nop.Services.Customers;
 using Nop.Services.Tax;
 using Nop.Core.Domain.Directory;
 using Newtonsoft.Json.Linq;
-using static MelveVo.Plugin.Payments.PayPalFastlane.Models.Fastlane.SetPaymentTokenResponse;
-using Nop.Core.Domain.Messages;
 using Microsoft.Extensions.Primitives;
 
 namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers;
@@ -73,7 +70,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
     private readonly PayPalFastlaneApiClient _apiClient;
     private readonly PayPalFastlaneSettings _paypalPaymentSettings;
     private bool _showDebugInfo;
-    private readonly ZENDATRALogger fnLogger;
+    private readonly ZENDATRALogger _zendatraLogger;
     #endregion
 
     #region Ctor
@@ -137,7 +134,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
         _apiClient = apiClient;
         _paypalPaymentSettings = paypalPaymentSettings;
         _showDebugInfo = _paypalPaymentSettings.showDebugInfo;
-        fnLogger = zendatraLogger;
+        _zendatraLogger = zendatraLogger;
     }
 
     #endregion
@@ -150,7 +147,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             if ( !_showDebugInfo)
                 return;
 
-            await fnLogger.LogAsync("INFO", "Fastlane", $"message:{message}");
+            await _zendatraLogger.LogAsync("INFO", "Fastlane", $"message:{message}");
         }
         catch
         {
@@ -182,41 +179,6 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
 
     #region Helpers
 
-    private async Task<string> GetFastlaneSelectedShippingMethodNameAsync()
-    {
-        var customer = await _workContext.GetCurrentCustomerAsync();
-        var store = await _storeContext.GetCurrentStoreAsync();
-        var shoppingCart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
-
-        var genericAttributes = await _genericAttributeService.GetAttributesForEntityAsync(customer.Id, nameof(Customer));
-        var shippingOption = genericAttributes?.FirstOrDefault(x => x.Key == NopCustomerDefaults.SelectedShippingOptionAttribute);
-
-        if (shippingOption == null || string.IsNullOrEmpty(shippingOption.Value))
-            return null;
-
-        var parts = shippingOption.Value.Split('_');
-        var systemName = parts.Length > 2 ? parts[2] : shippingOption.Value;
-
-        var shippingRateComputationMethodsResult = await _shippingService.LoadActiveShippingRateComputationMethodsAsync(customer, 0);
-        var shippingMethods = new List<ShippingOption>();
-
-        foreach (var srcmProvider in shippingRateComputationMethodsResult)
-        {
-            var srcm = srcmProvider.Value;
-
-            var sroList = await srcm.GetShippingOptionsAsync(shoppingCart.ToList(), customer.BillingAddressId == null ? null : await _addressService.GetAddressByIdAsync((int)customer.BillingAddressId), customer, store.Id);
-
-            if (srcm.PluginDescriptor.SystemName.Equals(systemName, StringComparison.OrdinalIgnoreCase))
-            {
-                var shippingMethod = sroList.ShippingOptions.FirstOrDefault(x => x.Name == shippingOption.Value);
-                if (shippingMethod != null)
-                    return shippingMethod.Name;
-            }
-        }
-
-        return null;
-    }
-
     private bool AreAddressesSame(Address source, Address target)
     {
         return
@@ -234,8 +196,8 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
 
     private async Task<bool> InstantiateAddressAsync(Customer customer, FastlaneShippingAddressModel fastlaneAddress, string email, bool isBillingAddress = false)
     {
-        FnLogger fnTempLogger = new FnLogger();
-        fnTempLogger.Info("InstantiateAddressAsync [START]", new { customer, fastlaneAddress, email, isBillingAddress });
+        var fnTempLogger = _zendatraLogger;
+        await fnTempLogger.LogAsync("INFO", "InstantiateAddressAsync [START]", $"customer:{customer.Id}, email:{email}, isBillingAddress:{isBillingAddress}");
 
         try
         {
@@ -359,12 +321,12 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                 }                               
             }
 
-            fnTempLogger.Info("InstantiateAddressAsync [PASS]", new { fastlaneAddress });
+            await fnTempLogger.LogAsync("INFO", "InstantiateAddressAsync [PASS]", JsonConvert.SerializeObject(fastlaneAddress));
             return true;
         }
         catch (Exception exc)
         {
-            fnTempLogger.Warn("InstantiateAddressAsync failed", exc);
+            await fnTempLogger.LogAsync("WARN", "InstantiateAddressAsync failed", exc.ToString());
             return false;
         }
     }
@@ -433,13 +395,13 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             switch (webhookResourceType)
             {
                 case "capture":
-                    await CaptureWebhook(rawRequestString);
+                    await ProcessCaptureWebhookAsync(rawRequestString);
                     break;
                 case "authorization":
-                    await AuthorizationWebhook(rawRequestString);
+                    await HandleFastlaneWebhookResultAsync(rawRequestString);
                     break;
                 case "refund":
-                    await RefundWebhook(rawRequestString);
+                    await ProcessWebhookEventAsync(rawRequestString);
                     break;
                 case "dispute":
                     await DisputeWebhook(rawRequestString);
@@ -567,330 +529,6 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             order = await _orderService.GetOrderByCustomOrderNumberAsync(invoiceId);
 
         return order;
-    }
-
-    #endregion
-
-    #region Shipping
-
-    private async Task<string> NormalizeShippingRateComputationMethodSystemName(string shippingRateComputationMethodSystemName)
-    {
-        try
-        {
-            if (shippingRateComputationMethodSystemName.Contains("ItemBased"))
-            {
-                return PayPalFastlaneDefaults.ItemWeightBasedShippingMethod;
-            }
-            else if (shippingRateComputationMethodSystemName.Contains("Web"))
-            {
-                return PayPalFastlaneDefaults.ByTotalShippingMethod;
-            }
-            else
-            {
-                return shippingRateComputationMethodSystemName ?? PayPalFastlaneDefaults.ByTotalShippingMethod;
-            }
-        }
-        catch
-        {
-            return PayPalFastlaneDefaults.ByTotalShippingMethod;
-        }
-    }
-
-    private async Task<bool> CartHasPhysicalItemAsync(IList<ShoppingCartItem> cart,string shippingoption)
-    {
-        try
-        {
-            var productsRequireShipping = cart.Select(e => _shoppingCartService.GetProductByShoppingCartItemAsync(e)).Where(e => e.Result?.IsShipEnabled?? false).ToList().Count();		
-            return productsRequireShipping > 0;
-        }
-        catch
-        {
-            return false;
-        }
-    }
-    /// <summary>
-    /// Get shipping methods requested by PayPal
-    /// </summary>
-    /// <param name="request">request message</param>
-    [HttpPost]
-    [CheckAccessPublicStoreAttribute(ignore: false)]
-    [CheckAccessClosedStoreAttribute(ignore: false)]
-    public async Task<IActionResult> GetShippingMethods([FromBody] GetShippingMethodsRequest request)
-    {
-        this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", "000 ENTRY.");
-        this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"010 request:{request.SerializeObject()}.");
-        try
-        {
-            string shippingRateComputationMethodSystemName = PayPalFastlaneDefaults.ByTotalShippingMethod;
-
-            // Default getting shipping methods
-            var customer = await _workContext.GetCurrentCustomerAsync();
-            var store = await _storeContext.GetCurrentStoreAsync();
-            var newAddress = new Address();
-            this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"020 Default getting shipping methods.");
-
-            // List of active shippingRateComputationMethodsResult
-            var shippingRateComputationMethodsResult = await _shippingService.LoadActiveShippingRateComputationMethodsAsync(customer, 0);
-
-            // Shopping Cart
-            var shoppingCart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
-
-            // If not commit to a shipping method, post back on address change from Fastlane
-            this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"030 request.ShippingOption:{request.ShippingOption}.");
-            if (request.ShippingOption == PayPalFastlaneDefaults.DefaultOptionId)
-            {
-                // Check if exist shipping address, else create a new one
-                this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"040 Check if exist shipping address, else create a new one.");
-                if (customer.ShippingAddressId == null)
-                {
-                    this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"050 No customer.ShippingAddressId == null");
-                    // New address definition using new Fastlane address
-                    var country = await _countryService.GetCountryByThreeLetterCodeAsync(request.CountryCode);
-                    this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"060 Address:{request.CountryCode}-{request.Region}-{request.City}-{request.AddressLine1}-{request.AddressLine2}");
-
-                    // Using AdminArea1 from Fastlane
-                    var state = await _stateProvinceService.GetStateProvinceByAbbreviationAsync(request.Region);
-
-                    newAddress = new Address
-                    {
-                        FirstName = customer.FirstName,
-                        LastName = customer.LastName,
-                        Email = customer.Email,
-                        PhoneNumber = customer.Phone,
-                        CountryId = country?.Id ?? 0,
-                        StateProvinceId = state?.Id,
-                        County = "",
-                        City = request.City,
-                        Address1 = request.AddressLine1,
-                        Address2 = request.AddressLine2,
-                        ZipPostalCode = request.PostalCode,
-                        CreatedOnUtc = DateTime.UtcNow
-                    };
-                }
-                else
-                {
-                    // Retrieve customer shipping address
-                    this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"080 customer.ShippingAddressId:{customer.ShippingAddressId}");
-                    var shipping = await _customerService.GetAddressByIdAsync((int)customer.ShippingAddressId);
-
-                    newAddress = new Address
-                    {
-                        FirstName = shipping.FirstName,
-                        LastName = shipping.LastName,
-                        Email = shipping.Email,
-                        Company = shipping.Company,
-                        CountryId = shipping.CountryId,
-                        StateProvinceId = shipping.StateProvinceId,
-                        County = shipping.County,
-                        City = shipping.City,
-                        Address1 = shipping.Address1,
-                        Address2 = shipping.Address2,
-                        ZipPostalCode = shipping.ZipPostalCode,
-                        PhoneNumber = request.PhoneNumber ?? shipping.PhoneNumber,
-                        CreatedOnUtc = shipping.CreatedOnUtc
-                    };
-                }
-
-                if (request.PhoneNumber != null)
-                {
-                    var shipping = await this.scanAndGetCustomerShippingAddress(newAddress);
-                    if (shipping.Id != (customer.ShippingAddressId ?? 0))
-                        await _customerService.SetCustomerShippingAddressAsync(customer, shipping);
-                    else 
-                        await _addressService.UpdateAddressAsync(newAddress = shipping);
-                }
-                var hasPhysicalItem = await CartHasPhysicalItemAsync(shoppingCart, request.ShippingOption);
-                this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"083 hasPhysicalItem:{hasPhysicalItem}");
-
-                this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"085 _shippingSettings:{_shippingSettings.SerializeObject()}");
-
-                var ShippingUsingAddress = hasPhysicalItem ? _shippingSettings.FreeShippingOverXEnabled ? true : _shippingSettings.ShippingOriginAddressSet : false;
-                this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"090 ShippingUsingAddress:{ShippingUsingAddress}");
-                _ = (_shippingSettings.ShippingOriginAddressSet ? this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"090.1 ShippingUsingAddress:{ShippingUsingAddress} ShippingOriginAddress") : this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"090.2 ShippingUsingAddress:{ShippingUsingAddress} ShippingOriginAddress"));
-                _ = (_shippingSettings.FreeShippingOverXEnabled ? this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"090.3 ShippingUsingAddress:{ShippingUsingAddress} FreeShippingOverX") : this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"090.4 ShippingUsingAddress:{ShippingUsingAddress} FreeShippingOverX"));
-                _ = (hasPhysicalItem ? this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"090.5 ShippingUsingAddress:{ShippingUsingAddress} hasPhysicalItem") : this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"090.6 ShippingUsingAddress:{ShippingUsingAddress} hasPhysicalItem"));
-
-                // Validate is cart has physical products and the shippingRateComputationMethodsResult is active before search the regular shipping methods
-                if (shippingRateComputationMethodsResult.Count > 0 && ShippingUsingAddress)
-                {
-                    // Calculate shipping methods using address
-                    this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"100 emmit ShippingRateComputationMethodSystemName {(shippingRateComputationMethodsResult?.FirstOrDefault()?.Metadata?.PluginDescriptor?.SystemName ?? PayPalFastlaneDefaults.ByTotalShippingMethod)}.");
-                    var shippingRateComputationMethodSystemName1 = await NormalizeShippingRateComputationMethodSystemName(shippingRateComputationMethodsResult.FirstOrDefault()?.Metadata?.PluginDescriptor?.SystemName ?? PayPalFastlaneDefaults.ByTotalShippingMethod);
-
-                    try
-                    {
-                        var response = await _payPalService.GetShippingMethodsAsync(newAddress, shippingRateComputationMethodSystemName1);
-                        if (response?.ShippingMethods?.Count > 0)
-                            return Ok(response);
-                        else
-                        {
-                            this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"110 Shipping response null");
-                            
-                        }
-                    }
-                    catch (Exception exc)
-                    {
-                        this.fnLogger.LogAsync("ERROR", "Fastlane GetShippingMethods Shipping", $"{exc.Message}");
-                        await _logger.ErrorAsync($"PayPalFastlaneParamsValidator failed.\n{exc.Message}", exc);
-                    }
-                    return Ok(new GetShippingMethodsResponse
-                    {
-                        Code = "SHIPPING_ADDRESS_UNSERVICEABLE",
-                        Message = "Could not find any shipping method for the seleceted shipping address in checkout."
-                    });
-
-                }
-                else
-                {
-                    // Create shipping using WebShippingOption settings instead of a liked shipping method
-                    this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"115 Create shipping mehod by ShippingOptions.");
-                    var webShippingOption = await _payPalService.GetWebShippingOption(newAddress);
-                    
-
-                    this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"116 currentCustomer reLogin: {request.Customer?.reLogin}.");                    
-                    var semaphore = new System.Threading.SemaphoreSlim(1, 1);
-                    await semaphore.WaitAsync();
-                    var cases = 0;
-                    try
-                    {
-                        if (request.Customer != null && request.Customer.reLogin == true)
-                        {
-                            this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"117 customer.reLogin == true");                    
-                            if (string.IsNullOrEmpty(customer.PayPalFastlaneJWT)) cases = 1;
-                            customer.PayPalFastlaneJWT = _paypalPaymentSettings.jwtToken = "";
-                        }
-                        else 
-                        {
-                            this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"118 customer.reLogin != true");                    
-                            if (string.IsNullOrEmpty(_paypalPaymentSettings.jwtToken)) cases = 2;
-                            _paypalPaymentSettings.jwtToken = request.Customer?.jwtToken ?? customer.PayPalFastlaneJWT;
-                        }
-                        this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"119 customer.jwtToken set:{!string.IsNullOrEmpty(customer.PayPalFastlaneJWT)}");                    
-                        this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"120 _paypalPaymentSettings.jwtToken set: {!string.IsNullOrEmpty(_paypalPaymentSettings.jwtToken)}");                    
-                    }
-                    catch (Exception exc)
-                    {
-                        this.fnLogger.LogAsync("ERROR", "Fastlane GetShippingMethods Shipping", $"200 {exc.Message}");                    
-                    }
-                    finally
-                    {
-                        semaphore.Release();
-                    }
-                    if(cases == 0)
-                    {
-                        this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"121 cases: {cases}");
-                        return Ok(new GetShippingMethodsResponse
-                        {
-                            webShippingOption = webShippingOption,   // Cheapest option or the only available
-                            shippingOption = GetListOfShippingMethodWithCost(webShippingOption, new List<WebShippingOption>(), request)
-                        });
-                    }
-                    else
-                    {
-                        this.fnLogger.LogAsync("WARN", "Fastlane GetShippingMethods Shipping", "122 Request re-login and Download Svelte V3");
-                        throw new Exception("Request re-login and Download Svelte V3");
-                    }
-                    
-                }
-                
-            }
-
-            // Continue with standard process
-            // Case the full address is provided and a simple click shipping options
-            var addressSelectShippingOptions = request.PostalCode != null && request.AddressLine1 != null && request.AddressLine2 != null ||
-                        request.OrerShipping != null;
-
-            // Process selected shipping
-            if (!addressSelectShippingOptions)
-            {
-                this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"130 Process selected shipping .");
-                shippingRateComputationMethodSystemName =
-                    shippingRateComputationMethodsResult.Count <= 0 ? PayPalFastlaneDefaults.ByTotalShippingMethod :
-                    await NormalizeShippingRateComputationMethodSystemName(
-                        shippingRateComputationMethodsResult.FirstOrDefault()?.Metadata?.PluginDescriptor?.SystemName ?? PayPalFastlaneDefaults.ByTotalShippingMethod);
-            }
-
-            // Continue with regular process
-            this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"140 Continue with regular process.");
-            this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"150 customer.ShippingAddressId:{customer.ShippingAddressId}.");
-            var genericAttributes = await _genericAttributeService.GetAttributesForEntityAsync(customer.Id, nameof(Customer));
-            var shippingOption = genericAttributes?.FirstOrDefault(x => x.Key == NopCustomerDefaults.SelectedShippingOptionAttribute);
-
-            if (shippingOption == null || string.IsNullOrEmpty(shippingOption.Value))
-            {
-                this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"160 Use request.ShippingOption:{request.ShippingOption}.");
-                var parts = request.ShippingOption.Split('_');
-                shippingRateComputationMethodSystemName = parts.Length > 2 ? parts[2] : request.ShippingOption;
-            }
-            else
-            {
-                var parts = shippingOption.Value.Split('_');
-                shippingRateComputationMethodSystemName = parts.Length > 2 ? parts[2] : shippingOption.Value;
-            }
-
-            // Update normalized shippingRateComputationMethodSystemName
-            this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"170 normalize shippingRateComputationMethodSystemName:{shippingRateComputationMethodSystemName}.");
-            shippingRateComputationMethodSystemName = await NormalizeShippingRateComputationMethodSystemName(shippingRateComputationMethodSystemName);
-            this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"180 normalized shippingRateComputationMethodSystemName:{shippingRateComputationMethodSystemName}.");
-            var webShippingMethods = await _payPalService.GetShippingMethodsAsync(newAddress, shippingRateComputationMethodSystemName);
-            this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"190 Continue and create and return result response.");
-            if (webShippingMethods?.ShippingMethods?.Count > 0)
-            {
-                this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"191 webShippingMethods != null ShippingMethods.Count={webShippingMethods?.ShippingMethods?.Count}.");
-                var response = new GetShippingMethodsResponse()
-                {
-                    payPalShippingMethod = webShippingMethods.ShippingMethods[0],  // Selected shipping option
-                    removeShippingAddress = shippingRateComputationMethodSystemName == PayPalFastlaneDefaults.ByTotalShippingMethod,
-                };
-
-                // Create a list of shipping methods with cost
-                response.shippingOption = GetListOfShippingMethodWithCost(null, webShippingMethods.ShippingMethods, request);
-
-                this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"192 req: {request.SerializeObject()}");
-                // Return shipping response
-                return Ok(response);
-            }
-            else
-            {
-                this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"193 webShippingMethods == null !shippingOption.Selected.");
-                var response = new GetShippingMethodsResponse()
-                {
-                    // Process selected shipping
-                    payPalShippingMethod = new ShippingMethod_PayPal()
-                    {
-                        Id = request.ShippingOption,
-                        Type = "SHIPPING",
-                        Label = await GetFastlaneSelectedShippingMethodNameAsync() ?? "Reviewing Preferences",
-                        Selected = true,
-                        Amount = new AmountSelectedShipping
-                        {
-                            Currency = new CurrencyCodePayPal { CurrencyCode = genericAttributes.FirstOrDefault(x => x.Key == NopCustomerDefaults.SelectedShippingOptionAttribute && x.Value == shippingOption.Value)?.StoreId == 1 ? "USD" : "USD" },
-                            Value = shippingOption?.Selected == true && shippingOption.Value != "Null"
-                                ? (await GetCurrentShippingCost()).ToString("F2", CultureInfo.InvariantCulture)
-                                : "0.00"
-                        }
-                    },
-                    removeShippingAddress = shippingRateComputationMethodSystemName == PayPalFastlaneDefaults.ByTotalShippingMethod,
-                };
-
-                // Create a list of shipping methods with cost
-                response.shippingOption = GetListOfShippingMethodWithCost(null, webShippingMethods.ShippingMethods, request);
-
-                this.fnLogger.LogAsync("INFO", "Fastlane GetShippingMethods Shipping", $"193 use webShippingMethods response: {response.SerializeObject()}");
-                // Return shipping response
-                return Ok(response);
-            }
-        }
-        catch (Exception exc)
-        {
-            this.fnLogger.LogAsync("ERROR", "Fastlane GetShippingMethods Shipping", $"{exc.Message}");
-            await _logger.ErrorAsync($"PayPalFastlaneParamsValidator failed.\n{exc.Message}", exc);
-            return Ok(new GetShippingMethodsResponse
-            {
-                Code = "SHIPPING_ADDRESS_UNSERVICEABLE",
-                Message = "Could not find any shipping method for the seleceted shipping address in checkout."
-            });
-        }
     }
 
     #endregion

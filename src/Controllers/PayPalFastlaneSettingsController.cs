@@ -10,7 +10,6 @@ using Nop.Core.Caching;
 using Nop.Core.Domain.Stores;
 using Nop.Services;
 using Nop.Services.Configuration;
-using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Messages;
@@ -37,7 +36,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
         private readonly PayPalFastlaneApiClient _apiClient;
         private bool _showDebugInfo;
         private readonly TestDataPlugin _ExpiredTestData;
-        private readonly FNSLogger _fnss;
+        private readonly ZENDATRALogger _fnss;
 
         public PayPalFastlaneSettingsController(
             ISettingService settingService,
@@ -51,7 +50,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
             PayPalFastlaneApiClient apiClient,
             PayPalFastlaneSettings payPalFastlaneSettings,
             TestDataPlugin pcpExpiredTestData,
-            FNSLogger fnsLogger)
+            ZENDATRALogger fnsLogger)
         {
             _ss = settingService;
             _sm = staticCacheManager;
@@ -183,7 +182,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
 
             await ShowAboutLicenceAsync();
 
-            return View(GetDebug("Configure.cshtml"), model);
+            return View("~/Views/Configure.cshtml", model);
         }
 
 

@@ -18,7 +18,6 @@ using Nop.Services.Configuration;
 using Nop.Services.Customers;
 using Nop.Services.Logging;
 using Nop.Services.Security;
-using Nop.Web.Framework.Mvc.Rss;
 using System.Collections.Generic;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
@@ -310,7 +309,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Services
         /// <param name="customerCurrencyCode">Customer currency Code</param>
         /// <returns>A task that represents the asynchronous operation values ​​that
         /// are the amount of the conversion and currency used</returns>
-        public virtual async Task<(decimal convertedamount, Currency currency)> ConvertAmountAsync(decimal oldamount, bool supportMultiCurrency, string customerCurrencyCode)
+        public virtual async Task<(decimal amount, Currency currency)> ConvertAmountAsync(decimal oldamount, bool supportMultiCurrency, string customerCurrencyCode)
         {
             decimal amount = oldamount;
             //get currency of specified code
@@ -337,7 +336,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Services
         /// <param name="supportMultiCurrency"></param>
         /// <param name="order"></param>
         /// <returns></returns>
-        public virtual async Task<(decimal convertedamount, Currency currency)> ConvertOrderAmountAsync(decimal oldamount, bool supportMultiCurrency, Order order)
+        public virtual async Task<(decimal amount, Currency currency)> ConvertOrderAmountAsync(decimal oldamount, bool supportMultiCurrency, Order order)
         {
             // uses the exchange rate at the time of the order
             if (!supportMultiCurrency)

@@ -1,8 +1,6 @@
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Directory;
-using Nop.Core.Events;
-using Nop.Services.Media;
 
 namespace MelveVo.Plugin.Payments.PayPalFastlane.Infrastructure.Cache
 {

@@ -1,0 +1,48 @@
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Configuration;
+using Nop.Services.Configuration;
+using NopHost;
+using Xunit;
+
+namespace PayPalFastlane.Tests;
+
+/// <summary>The stand-in host with the plug-in installed, serving on a free loopback port</summary>
+public sealed class StoreFixture : IAsyncLifetime
+{
+    public WebApplication Host { get; private set; }
+    public string HostUrl { get; private set; }
+
+    public static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    public async Task InitializeAsync()
+    {
+        HostUrl = $"http://127.0.0.1:{FreePort()}";
+        Host = await NopHostApp.BuildAsync(new[] { $"--Urls={HostUrl}" });
+        await Host.StartAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Host.StopAsync();
+    }
+
+    /// <summary>A browser of a new customer: it keeps its own cookies</summary>
+    public HttpClient NewClient() =>
+        new(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = true }) { BaseAddress = new Uri(HostUrl) };
+
+    public Task<T> InScopeAsync<T>(Func<IServiceProvider, Task<T>> work) => NopHostApp.InScopeAsync(Host.Services, work);
+
+    public Task<T> LoadSettingAsync<T>(int storeId = 0) where T : ISettings, new() =>
+        InScopeAsync(scope => scope.GetRequiredService<ISettingService>().LoadSettingAsync<T>(storeId));
+}
+
+[CollectionDefinition("store")]
+public class StoreCollection : ICollectionFixture<StoreFixture> { }
