@@ -67,7 +67,7 @@ public class PayPalFastlaneApiClient
     // with no decimal point. Other currencies use 2 decimal places.
     private static readonly HashSet<string> ZERO_DECIMAL_CURRENCIES = new(StringComparer.OrdinalIgnoreCase)
     {
-        "TWD", "KRW", "UGX"
+        "HUF", "JPY", "TWD", "KRW", "UGX"
     };
 
     #endregion

@@ -109,12 +109,6 @@ namespace Nop.Core.Caching
             return value;
         }
 
-        /// <summary>Stores a value, as a cache hit would have left it</summary>
-        public void Set(CacheKey key, object value)
-        {
-            _entries[key.Key] = (value, DateTime.UtcNow.AddMinutes(key.CacheTime));
-        }
-
         public Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters)
         {
             _entries.TryRemove(PrepareKey(cacheKey, cacheKeyParameters).Key, out _);

@@ -5,14 +5,17 @@ using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Configuration;
 using Nop.Services.Configuration;
 using NopHost;
+using PayPalStandIn;
 using Xunit;
 
 namespace PayPalFastlane.Tests;
 
-/// <summary>The stand-in host with the plug-in installed, serving on a free loopback port</summary>
+/// <summary>The PayPal stand-in and the stand-in host with the plug-in installed, each on a free loopback port</summary>
 public sealed class StoreFixture : IAsyncLifetime
 {
+    public WebApplication PayPal { get; private set; }
     public WebApplication Host { get; private set; }
+    public string PayPalUrl { get; private set; }
     public string HostUrl { get; private set; }
 
     public static int FreePort()
@@ -24,14 +27,19 @@ public sealed class StoreFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        PayPalUrl = $"http://127.0.0.1:{FreePort()}";
+        PayPal = PayPalApp.Build(new[] { $"--Urls={PayPalUrl}" });
+        await PayPal.StartAsync();
+
         HostUrl = $"http://127.0.0.1:{FreePort()}";
-        Host = await NopHostApp.BuildAsync(new[] { $"--Urls={HostUrl}" });
+        Host = await NopHostApp.BuildAsync(new[] { $"--Urls={HostUrl}", $"--Proxy:Address={PayPalUrl}", $"--Licence:ServerUrl={PayPalUrl}" });
         await Host.StartAsync();
     }
 
     public async Task DisposeAsync()
     {
         await Host.StopAsync();
+        await PayPal.StopAsync();
     }
 
     /// <summary>A browser of a new customer: it keeps its own cookies</summary>
