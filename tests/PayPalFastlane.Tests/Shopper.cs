@@ -1,8 +1,10 @@
+using System.Net;
 using System.Net.Http.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Nop.Core.Configuration;
+using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
 using Nop.Data;
 using Nop.Services.Configuration;
@@ -16,13 +18,27 @@ public class Shopper
     public const string Ground = "Ground || Shipping.FixedByWeightByTotal";
     private readonly StoreFixture _store;
 
+    private readonly CookieContainer _cookies = new();
+
     public Shopper(StoreFixture store)
     {
         _store = store;
-        Client = store.NewClient();
+        Client = new HttpClient(new HttpClientHandler { CookieContainer = _cookies }) { BaseAddress = new Uri(store.HostUrl) };
     }
 
     public HttpClient Client { get; }
+
+    /// <summary>The host's customer behind this browser's cookie</summary>
+    public Customer Customer
+    {
+        get
+        {
+            var guid = Guid.Parse(_cookies.GetCookies(Client.BaseAddress)["Nop.customer"].Value);
+            return _store.Host.Services.GetRequiredService<NopData>().Customers.Single(c => c.CustomerGuid == guid);
+        }
+    }
+
+    public async Task<string> CheckoutPageAsync() => await Client.GetStringAsync("/Host/Checkout");
 
     public static object Address(string postalCode = "10001") => new
     {
