@@ -3,6 +3,7 @@ using System.Text;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using Nop.Core;
+using Nop.Services.Configuration;
 using Nop.Services.Localization;
 
 namespace MelveVo.Plugin.Payments.PayPalFastlane;
@@ -16,8 +17,8 @@ public class TestDataPlugin
     private readonly IConfiguration _configuration;
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly ILocalizationService _localizationService;
+    private readonly ISettingService _settingService;
     private readonly IStoreContext _storeContext;
-    private readonly PayPalFastlaneSettings _settings;
     private readonly List<string> _errors = new();
     private readonly StringBuilder _debug = new();
     private LicenseStatus? _status;
@@ -26,14 +27,14 @@ public class TestDataPlugin
     public TestDataPlugin(IConfiguration configuration,
         IHttpClientFactory httpClientFactory,
         ILocalizationService localizationService,
-        IStoreContext storeContext,
-        PayPalFastlaneSettings settings)
+        ISettingService settingService,
+        IStoreContext storeContext)
     {
         _configuration = configuration;
         _httpClientFactory = httpClientFactory;
         _localizationService = localizationService;
+        _settingService = settingService;
         _storeContext = storeContext;
-        _settings = settings;
     }
 
     private class LicenceAnswer
@@ -62,6 +63,13 @@ public class TestDataPlugin
             : LicenseStatus.BadSerialNumber;
     }
 
+    /// <summary>The serial number as saved now (it may have changed during this request)</summary>
+    private async Task<string> GetSerialNumberAsync()
+    {
+        var store = await _storeContext.GetCurrentStoreAsync();
+        return (await _settingService.LoadSettingAsync<PayPalFastlaneSettings>(store.Id)).SerialNumber;
+    }
+
     private async Task<LicenseStatus> AskAsync(string action)
     {
         var serverUrl = _configuration["Licence:ServerUrl"];
@@ -77,7 +85,7 @@ public class TestDataPlugin
             client.Timeout = TimeSpan.FromSeconds(PayPalFastlaneDefaults.RequestTimeout);
             var response = await client.PostAsJsonAsync($"{serverUrl.TrimEnd('/')}/licence/{action}", new
             {
-                serial_number = _settings.SerialNumber ?? string.Empty,
+                serial_number = await GetSerialNumberAsync() ?? string.Empty,
                 store_url = await GetStoreUrlAsync(),
                 plugin = PayPalFastlaneDefaults.SystemName
             });
@@ -110,7 +118,7 @@ public class TestDataPlugin
         if (_status.HasValue)
             return _status.Value;
 
-        _status = string.IsNullOrWhiteSpace(_settings.SerialNumber)
+        _status = string.IsNullOrWhiteSpace(await GetSerialNumberAsync())
             ? LicenseStatus.Unregistered
             : await AskAsync("status");
 
@@ -122,7 +130,7 @@ public class TestDataPlugin
     /// </summary>
     public async Task RefreshRegisterAsync()
     {
-        _status = string.IsNullOrWhiteSpace(_settings.SerialNumber)
+        _status = string.IsNullOrWhiteSpace(await GetSerialNumberAsync())
             ? LicenseStatus.Unregistered
             : await AskAsync("register");
     }
