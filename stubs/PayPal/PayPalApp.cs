@@ -99,6 +99,7 @@ public class PayPalState
     private readonly Dictionary<string, string> _licenceRefusals = new();
     private string _clientId, _clientSecret;
     private int _webhookDelay;
+    private decimal _reviewAboveAmount;
     private IHttpClientFactory _httpClientFactory;
 
     private record Delivery(string WebhookId, string EventId, string TransmissionId, string Time, string Signature);
@@ -108,6 +109,7 @@ public class PayPalState
         _clientId = configuration["Merchant:ClientId"];
         _clientSecret = configuration["Merchant:ClientSecret"];
         _webhookDelay = int.TryParse(configuration["WebhookDelayMilliseconds"], out var delay) ? delay : 1000;
+        _reviewAboveAmount = decimal.TryParse(configuration["ReviewAboveAmount"], System.Globalization.CultureInfo.InvariantCulture, out var review) ? review : decimal.MaxValue;
         _httpClientFactory = httpClientFactory;
     }
 
@@ -173,7 +175,9 @@ public class PayPalState
         JObject body;
         try
         {
-            body = string.IsNullOrWhiteSpace(text) ? new JObject() : JObject.Parse(text);
+            // dates and numbers stay as they were sent, so that a webhook event can be compared with the one sent
+            body = string.IsNullOrWhiteSpace(text) ? new JObject()
+                : JObject.Load(new JsonTextReader(new StringReader(text)) { DateParseHandling = DateParseHandling.None, FloatParseHandling = FloatParseHandling.Decimal });
         }
         catch (JsonException)
         {
@@ -303,6 +307,20 @@ public class PayPalState
 
     #region Orders and payments
 
+    /// <summary>A capture above the review amount is held for review, as PayPal may hold a payment</summary>
+    private JObject NewCapture(JObject amount, JObject unit, string orderId, JObject processorResponse)
+    {
+        var review = ValueOf(amount) > _reviewAboveAmount;
+        var capture = PaymentResource(review ? "PENDING" : "COMPLETED", amount, unit, orderId, processorResponse);
+        if (review)
+            capture["status_details"] = new JObject { ["reason"] = "PENDING_REVIEW" };
+        capture["final_capture"] = true;
+        return capture;
+    }
+
+    private void PublishCapture(JObject capture) =>
+        Publish(capture["status"].ToString() == "PENDING" ? "PAYMENT.CAPTURE.PENDING" : "PAYMENT.CAPTURE.COMPLETED", "capture", capture);
+
     private static JObject PaymentResource(string status, JObject amount, JObject unit, string orderId, JObject processorResponse) => new()
     {
         ["id"] = NewId(),
@@ -350,12 +368,12 @@ public class PayPalState
 
         var orderId = NewId();
         var amount = (JObject)unit["amount"];
-        var payment = PaymentResource(intent == "AUTHORIZE" ? "CREATED" : "COMPLETED", amount, unit, orderId, processorResponse);
+        var payment = intent == "AUTHORIZE"
+            ? PaymentResource("CREATED", amount, unit, orderId, processorResponse)
+            : NewCapture(amount, unit, orderId, processorResponse);
         unit["payments"] = new JObject { [intent == "AUTHORIZE" ? "authorizations" : "captures"] = new JArray(payment) };
         if (intent == "AUTHORIZE")
             payment["expiration_time"] = DateTime.UtcNow.AddDays(29).ToString("yyyy-MM-ddTHH:mm:ssZ");
-        else
-            payment["final_capture"] = true;
 
         var order = new JObject
         {
@@ -375,7 +393,7 @@ public class PayPalState
         if (intent == "AUTHORIZE")
             Publish("PAYMENT.AUTHORIZATION.CREATED", "authorization", payment);
         else
-            Publish("PAYMENT.CAPTURE.COMPLETED", "capture", payment);
+            PublishCapture(payment);
 
         return Json(order, 201);
     }
@@ -430,8 +448,7 @@ public class PayPalState
 
             var unit = UnitOf(authorization);
             var orderId = authorization.SelectToken("supplementary_data.related_ids.order_id").ToString();
-            capture = PaymentResource("COMPLETED", amount, unit, orderId, (JObject)authorization["processor_response"]);
-            capture["final_capture"] = true;
+            capture = NewCapture(amount, unit, orderId, (JObject)authorization["processor_response"]);
             capture["supplementary_data"]["related_ids"]["authorization_id"] = id;
             authorization["status"] = "CAPTURED";
             authorization["update_time"] = Now();
@@ -441,7 +458,7 @@ public class PayPalState
             _captures[capture["id"].ToString()] = capture;
         }
 
-        Publish("PAYMENT.CAPTURE.COMPLETED", "capture", capture);
+        PublishCapture(capture);
         return Json(capture, 201);
     }
 
@@ -474,6 +491,9 @@ public class PayPalState
         {
             if (!_captures.TryGetValue(id, out var capture))
                 return NotFound(id);
+
+            if (capture["status"].ToString() == "PENDING")
+                return Unprocessable("CAPTURE_STATUS_NOT_VALID", "A capture that is pending cannot be refunded.");
 
             var refunded = ((JArray)(capture["refunds"] ?? new JArray())).Sum(r => ValueOf(r["amount"]));
             var left = ValueOf(capture["amount"]) - refunded;

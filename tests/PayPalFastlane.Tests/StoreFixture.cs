@@ -28,7 +28,8 @@ public sealed class StoreFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         PayPalUrl = $"http://127.0.0.1:{FreePort()}";
-        PayPal = PayPalApp.Build(new[] { $"--Urls={PayPalUrl}" });
+        // webhook events reach the host only when a test has the stand-in send them again
+        PayPal = PayPalApp.Build(new[] { $"--Urls={PayPalUrl}", "--WebhookDelayMilliseconds=3600000" });
         await PayPal.StartAsync();
 
         HostUrl = $"http://127.0.0.1:{FreePort()}";

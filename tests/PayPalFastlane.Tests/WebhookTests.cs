@@ -1,0 +1,222 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using MelveVo.Plugin.Payments.PayPalFastlane;
+using Newtonsoft.Json.Linq;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using Xunit;
+
+namespace PayPalFastlane.Tests;
+
+/// <summary>
+/// Webhook events sent by the PayPal stand-in to the webhook created on the configuration page, and the public
+/// webhook actions. Each test acts at PayPal as the merchant would, then has the stand-in send the event.
+/// </summary>
+[Collection("store")]
+public class WebhookTests : IAsyncLifetime
+{
+    private const string Listen = "/Plugins/FNS_PayPalFastLane/Controllers/WebhookListen";
+    private readonly StoreFixture _store;
+    private readonly Shopper _admin;
+    private HttpClient _payPal;
+
+    public WebhookTests(StoreFixture store)
+    {
+        _store = store;
+        _admin = new Shopper(store);
+    }
+
+    private static FormUrlEncodedContent Button(string name) => Shopper.Form((name, ""));
+
+    public async Task InitializeAsync()
+    {
+        _payPal = new HttpClient { BaseAddress = new Uri(_store.PayPalUrl) };
+        _payPal.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String("fastlane-demo-client:fastlane-demo-secret"u8.ToArray()));
+        var token = JObject.Parse(await (await _payPal.PostAsync("/v1/oauth2/token", Shopper.Form(("grant_type", "client_credentials")))).Content.ReadAsStringAsync());
+        _payPal.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)token["access_token"]);
+        await _admin.Client.PostAsync("/Admin/PayPalFastlaneSettings/Configure", Button("createwebhook"));
+        Assert.False(string.IsNullOrEmpty((await _store.LoadSettingAsync<PayPalFastlaneSettings>()).WebhookId));
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _admin.Client.PostAsync("/Admin/PayPalFastlaneSettings/Configure", Button("deletewebhook"));
+        _payPal.Dispose();
+    }
+
+    private async Task<Order> PlaceOrderAsync(int quantity = 1)
+    {
+        var shopper = new Shopper(_store);
+        await shopper.AddToCartAsync(2, quantity);
+        await shopper.ShipAsync();
+        var (response, order) = await shopper.PlaceOrderAsync(await shopper.CardTokenAsync());
+        Assert.True((bool)response["success"], (string)response["error"]);
+        return order;
+    }
+
+    /// <summary>A merchant's call at PayPal; returns the payment object PayPal answered with</summary>
+    private async Task<JObject> AtPayPalAsync(string path, object body = null)
+    {
+        var response = await _payPal.PostAsync(path, JsonContent.Create(body ?? new { }));
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        var text = await response.Content.ReadAsStringAsync();
+        return text.Length == 0 ? null : JObject.Parse(text);
+    }
+
+    /// <summary>Has the stand-in send the event it keeps for a payment again, now; returns the event</summary>
+    private async Task<JObject> SendEventAsync(string eventType, string resourceId)
+    {
+        var events = JObject.Parse(await _payPal.GetStringAsync("/v1/notifications/webhooks-events"));
+        var webhookEvent = (JObject)events["events"].First(e => (string)e["event_type"] == eventType && (string)e["resource"]["id"] == resourceId);
+        var sent = await AtPayPalAsync($"/v1/notifications/webhooks-events/{webhookEvent["id"]}/resend");
+        Assert.Equal(200, (int)sent["delivery_statuses"].Single());
+        return webhookEvent;
+    }
+
+    private IList<string> Notes(Order order)
+    {
+        var data = _store.Host.Services.GetService(typeof(Nop.Data.NopData)) as Nop.Data.NopData;
+        return data.Where(data.OrderNotes, n => n.OrderId == order.Id).Select(n => n.Note).ToList();
+    }
+
+    private Task<HttpResponseMessage> PostWebhookAsync(string body, params (string Name, string Value)[] headers)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, Listen) { Content = new StringContent(body) };
+        foreach (var (name, value) in headers)
+            request.Headers.Add(name, value);
+        return _admin.Client.SendAsync(request);
+    }
+
+    [Fact]
+    public async Task Without_a_webhook_id_the_listener_answers_ok_and_does_nothing()
+    {
+        await using var _ = await _store.ChangeSettingsAsync<PayPalFastlaneSettings>(s => s.WebhookId = "");
+
+        Assert.Equal(HttpStatusCode.OK, (await PostWebhookAsync("{\"resource_type\":\"capture\"}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Events_without_a_transmission_id_or_with_a_bad_signature_are_refused()
+    {
+        Assert.Equal(HttpStatusCode.BadRequest, (await PostWebhookAsync("{}")).StatusCode);
+        var order = await PlaceOrderAsync();
+        var forged = new JObject
+        {
+            ["id"] = "WH-FORGED", ["resource_type"] = "capture", ["event_type"] = "PAYMENT.CAPTURE.COMPLETED",
+            ["resource"] = new JObject { ["id"] = "X", ["status"] = "COMPLETED", ["custom_id"] = order.OrderGuid.ToString(), ["amount"] = new JObject { ["value"] = order.OrderTotal } }
+        };
+
+        var response = await PostWebhookAsync(forged.ToString(), ("PAYPAL-TRANSMISSION-ID", Guid.NewGuid().ToString()), ("PAYPAL-TRANSMISSION-SIG", "forged"));
+
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Equal(PaymentStatus.Authorized, order.PaymentStatus);
+    }
+
+    [Fact]
+    public async Task Capture_completed_at_paypal_pays_the_order()
+    {
+        var order = await PlaceOrderAsync();
+        var capture = await AtPayPalAsync($"/v2/payments/authorizations/{order.AuthorizationTransactionId}/capture");
+
+        await SendEventAsync("PAYMENT.CAPTURE.COMPLETED", (string)capture["id"]);
+
+        Assert.Equal(PaymentStatus.Paid, order.PaymentStatus);
+        Assert.Equal(((string)capture["id"], "COMPLETED"), (order.CaptureTransactionId, order.CaptureTransactionResult));
+        Assert.Contains(Notes(order), n => n.StartsWith("PayPal Fastlane webhook received. Status: COMPLETED."));
+    }
+
+    [Fact]
+    public async Task Capture_of_another_amount_leaves_a_note_and_the_status()
+    {
+        var order = await PlaceOrderAsync(2);
+        var capture = await AtPayPalAsync($"/v2/payments/authorizations/{order.AuthorizationTransactionId}/capture",
+            new { amount = new { currency_code = "USD", value = "10.00" } });
+
+        await SendEventAsync("PAYMENT.CAPTURE.COMPLETED", (string)capture["id"]);
+
+        Assert.Equal(PaymentStatus.Authorized, order.PaymentStatus);
+        Assert.Contains(Notes(order), n => n == $"PayPal Fastlane webhook: capture amount (10.00) does not match order total ({order.OrderTotal}) for order {order.Id}.");
+    }
+
+    [Fact]
+    public async Task Capture_pending_review_keeps_the_order_pending()
+    {
+        var order = await PlaceOrderAsync(60);
+        var capture = await AtPayPalAsync($"/v2/payments/authorizations/{order.AuthorizationTransactionId}/capture");
+
+        await SendEventAsync("PAYMENT.CAPTURE.PENDING", (string)capture["id"]);
+
+        Assert.Equal(("PENDING: PENDING_REVIEW", OrderStatus.Pending, PaymentStatus.Authorized),
+            (order.CaptureTransactionResult, order.OrderStatus, order.PaymentStatus));
+    }
+
+    [Fact]
+    public async Task Authorization_created_authorizes_a_pending_order_and_voided_voids_it()
+    {
+        var order = await PlaceOrderAsync();
+        order.PaymentStatus = PaymentStatus.Pending; // the order still waits for its authorization
+
+        await SendEventAsync("PAYMENT.AUTHORIZATION.CREATED", order.AuthorizationTransactionId);
+        Assert.Equal(PaymentStatus.Authorized, order.PaymentStatus);
+        Assert.Contains(Notes(order), n => n.StartsWith("Webhook result status: CREATED"));
+
+        await AtPayPalAsync($"/v2/payments/authorizations/{order.AuthorizationTransactionId}/void");
+        await SendEventAsync("PAYMENT.AUTHORIZATION.VOIDED", order.AuthorizationTransactionId);
+        Assert.Equal(PaymentStatus.Voided, order.PaymentStatus);
+    }
+
+    [Fact]
+    public async Task Refunds_at_paypal_refund_the_order_partly_or_in_full()
+    {
+        await using var _ = await _store.ChangeSettingsAsync<PayPalFastlaneSettings>(s => s.TransactMode = TransactMode.AuthorizeAndCapture);
+        var partly = await PlaceOrderAsync();
+        var full = await PlaceOrderAsync();
+
+        var refund = await AtPayPalAsync($"/v2/payments/captures/{partly.CaptureTransactionId}/refund", new { amount = new { currency_code = "USD", value = "5.00" } });
+        await SendEventAsync("PAYMENT.CAPTURE.REFUNDED", (string)refund["id"]);
+        refund = await AtPayPalAsync($"/v2/payments/captures/{full.CaptureTransactionId}/refund");
+        await SendEventAsync("PAYMENT.CAPTURE.REFUNDED", (string)refund["id"]);
+
+        Assert.Equal((PaymentStatus.PartiallyRefunded, 5m), (partly.PaymentStatus, partly.RefundedAmount));
+        Assert.Contains(Notes(partly), n => n == "The Order was partially refunded by PayPal Fastlane. Amount: 5.00");
+        Assert.Equal((PaymentStatus.Refunded, full.OrderTotal), (full.PaymentStatus, full.RefundedAmount));
+    }
+
+    [Fact]
+    public async Task ProcessWebhookEvent_takes_a_refund_event()
+    {
+        await using var _ = await _store.ChangeSettingsAsync<PayPalFastlaneSettings>(s => s.TransactMode = TransactMode.AuthorizeAndCapture);
+        var order = await PlaceOrderAsync();
+        var refund = await AtPayPalAsync($"/v2/payments/captures/{order.CaptureTransactionId}/refund");
+        var events = JObject.Parse(await _payPal.GetStringAsync("/v1/notifications/webhooks-events"));
+        var refundEvent = events["events"].First(e => (string)e["resource"]["id"] == (string)refund["id"]);
+
+        (await _admin.Client.PostAsync("/PayPalFastlanePayment/ProcessWebhookEvent", Shopper.Form(("rawRequestString", refundEvent.ToString())))).EnsureSuccessStatusCode();
+
+        Assert.Equal(PaymentStatus.Refunded, order.PaymentStatus);
+    }
+
+    [Fact]
+    public async Task ProcessWebhook_pays_on_a_captured_sale_and_notes_a_declined_one()
+    {
+        var order = await PlaceOrderAsync();
+        string Sale(string state, decimal total) => new JObject
+        {
+            ["resource_type"] = "sale",
+            ["resource"] = new JObject
+            {
+                ["id"] = "SALE-" + state, ["state"] = state, ["invoice_number"] = order.OrderGuid.ToString(),
+                ["amount"] = new JObject { ["total"] = total.ToString(System.Globalization.CultureInfo.InvariantCulture), ["currency"] = "USD" },
+                ["fmf_details"] = new JObject { ["name"] = "Risk filter", ["description"] = "Too risky" }
+            }
+        }.ToString();
+
+        await _admin.Client.PostAsync("/PayPalFastlanePayment/ProcessWebhook", Shopper.Form(("rawRequestString", Sale("declined", order.OrderTotal))));
+        Assert.Contains(Notes(order), n => n == "PayPal Fastlane webhook - payment declined (Risk filter) Too risky");
+        Assert.Equal(PaymentStatus.Authorized, order.PaymentStatus);
+
+        await _admin.Client.PostAsync("/PayPalFastlanePayment/ProcessWebhook", Shopper.Form(("rawRequestString", Sale("captured", order.OrderTotal))));
+        Assert.Equal((PaymentStatus.Paid, "SALE-captured"), (order.PaymentStatus, order.CaptureTransactionId));
+    }
+}
