@@ -215,7 +215,7 @@ namespace Nop.Core.Domain.Orders
     {
         public bool Enabled { get; set; }
 
-        /// <summary>Points_ForPurchases_Points are earned for each PointsForPurchases_Amount spent</summary>
+        /// <summary>PointsForPurchases_Points are earned for each PointsForPurchases_Amount spent</summary>
         public decimal PointsForPurchases_Amount { get; set; } = 10;
         public int PointsForPurchases_Points { get; set; } = 1;
     }

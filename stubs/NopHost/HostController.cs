@@ -49,7 +49,7 @@ public class HostController : Controller
         return RedirectToAction(nameof(Index));
     }
 
-    public async Task<IActionResult> SignIn(string email)
+    public IActionResult SignIn(string email)
     {
         var customer = _data.Where(_data.Customers, c => !c.IsGuest && c.Email == email).FirstOrDefault();
         if (customer == null)

@@ -152,8 +152,15 @@ public static class NopHostApp
         }
     }
 
+    public static Task InScopeAsync(IServiceProvider services, Func<IServiceProvider, Task> work) =>
+        InScopeAsync(services, async scope =>
+        {
+            await work(scope);
+            return true;
+        });
+
     /// <summary>Installs the plug-in, then enters the host's PayPal credentials and domain as an admin would</summary>
-    public static Task<bool> InstallPluginAsync(IServiceProvider services) => InScopeAsync(services, async scope =>
+    public static Task InstallPluginAsync(IServiceProvider services) => InScopeAsync(services, async scope =>
     {
         await scope.GetRequiredService<IPaymentMethod>().InstallAsync();
 
@@ -164,12 +171,8 @@ public static class NopHostApp
         settings.ClientSecret = configuration["PayPal:ClientSecret"];
         settings.Domain = new Uri((await scope.GetRequiredService<IStoreContext>().GetCurrentStoreAsync()).Url).Host;
         await settingService.SaveSettingAsync(settings);
-        return true;
     });
 
-    public static Task<bool> UninstallPluginAsync(IServiceProvider services) => InScopeAsync(services, async scope =>
-    {
-        await scope.GetRequiredService<IPaymentMethod>().UninstallAsync();
-        return true;
-    });
+    public static Task UninstallPluginAsync(IServiceProvider services) =>
+        InScopeAsync(services, scope => scope.GetRequiredService<IPaymentMethod>().UninstallAsync());
 }

@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using MelveVo.Plugin.Payments.PayPalFastlane;
 using Microsoft.Extensions.Configuration;
@@ -45,10 +44,7 @@ public class AdminTests
 
     private async Task<HttpResponseMessage> GetWebhookAtPayPalAsync(string id)
     {
-        using var payPal = new HttpClient { BaseAddress = new Uri(_store.PayPalUrl) };
-        payPal.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String("fastlane-demo-client:fastlane-demo-secret"u8.ToArray()));
-        var token = JObject.Parse(await (await payPal.PostAsync("/v1/oauth2/token", Shopper.Form(("grant_type", "client_credentials")))).Content.ReadAsStringAsync());
-        payPal.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)token["access_token"]);
+        using var payPal = await _store.PayPalApiAsync();
         return await payPal.GetAsync($"/v1/notifications/webhooks/{id}");
     }
 

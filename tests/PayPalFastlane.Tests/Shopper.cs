@@ -118,12 +118,8 @@ public static class StoreFixtureExtensions
         var settings = await store.LoadSettingAsync<T>();
         var former = JsonConvert.SerializeObject(settings);
         change(settings);
-        await store.InScopeAsync(async scope => { await scope.GetRequiredService<ISettingService>().SaveSettingAsync(settings); return true; });
-        return new Restore(() => store.InScopeAsync(async scope =>
-        {
-            await scope.GetRequiredService<ISettingService>().SaveSettingAsync(JsonConvert.DeserializeObject<T>(former));
-            return true;
-        }));
+        await store.InScopeAsync(scope => scope.GetRequiredService<ISettingService>().SaveSettingAsync(settings));
+        return new Restore(() => store.InScopeAsync(scope => scope.GetRequiredService<ISettingService>().SaveSettingAsync(JsonConvert.DeserializeObject<T>(former))));
     }
 
     private class Restore(Func<Task> restore) : IAsyncDisposable

@@ -1,7 +1,9 @@
 using System.Net;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using Nop.Core.Configuration;
 using Nop.Services.Configuration;
 using NopHost;
@@ -48,6 +50,19 @@ public sealed class StoreFixture : IAsyncLifetime
         new(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = true }) { BaseAddress = new Uri(HostUrl) };
 
     public Task<T> InScopeAsync<T>(Func<IServiceProvider, Task<T>> work) => NopHostApp.InScopeAsync(Host.Services, work);
+
+    public Task InScopeAsync(Func<IServiceProvider, Task> work) => NopHostApp.InScopeAsync(Host.Services, work);
+
+    /// <summary>A client of the PayPal stand-in's REST API with the merchant's access token, as the merchant's own tools</summary>
+    public async Task<HttpClient> PayPalApiAsync()
+    {
+        var payPal = new HttpClient { BaseAddress = new Uri(PayPalUrl) };
+        payPal.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String("fastlane-demo-client:fastlane-demo-secret"u8.ToArray()));
+        var response = await payPal.PostAsync("/v1/oauth2/token", new FormUrlEncodedContent(new Dictionary<string, string> { ["grant_type"] = "client_credentials" }));
+        var token = JObject.Parse(await response.Content.ReadAsStringAsync());
+        payPal.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)token["access_token"]);
+        return payPal;
+    }
 
     public Task<T> LoadSettingAsync<T>(int storeId = 0) where T : ISettings, new() =>
         InScopeAsync(scope => scope.GetRequiredService<ISettingService>().LoadSettingAsync<T>(storeId));

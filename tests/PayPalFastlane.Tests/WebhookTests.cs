@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using MelveVo.Plugin.Payments.PayPalFastlane;
 using Newtonsoft.Json.Linq;
@@ -31,10 +30,7 @@ public class WebhookTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _payPal = new HttpClient { BaseAddress = new Uri(_store.PayPalUrl) };
-        _payPal.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String("fastlane-demo-client:fastlane-demo-secret"u8.ToArray()));
-        var token = JObject.Parse(await (await _payPal.PostAsync("/v1/oauth2/token", Shopper.Form(("grant_type", "client_credentials")))).Content.ReadAsStringAsync());
-        _payPal.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)token["access_token"]);
+        _payPal = await _store.PayPalApiAsync();
         await _admin.Client.PostAsync("/Admin/PayPalFastlaneSettings/Configure", Button("createwebhook"));
         Assert.False(string.IsNullOrEmpty((await _store.LoadSettingAsync<PayPalFastlaneSettings>()).WebhookId));
     }
