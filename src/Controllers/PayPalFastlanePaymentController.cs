@@ -196,7 +196,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
 
     private async Task<bool> InstantiateAddressAsync(Customer customer, FastlaneShippingAddressModel fastlaneAddress, string email, bool isBillingAddress = false)
     {
-        var fnTempLogger = _zendatraLogger;
+        var fnTempLogger = new ZENDATRALogger(_showDebugInfo);
         await fnTempLogger.LogAsync("INFO", "InstantiateAddressAsync [START]", $"customer:{customer.Id}, email:{email}, isBillingAddress:{isBillingAddress}");
 
         try
