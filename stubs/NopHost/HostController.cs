@@ -34,6 +34,7 @@ public class HostController : Controller
         ViewBag.Cart = _data.Where(_data.ShoppingCartItems, i => i.CustomerId == customer.Id);
         ViewBag.Descriptor = _services.GetRequiredService<PluginDescriptor>();
         ViewBag.PaymentMethod = Payments.LoadActivePaymentMethod(ViewBag.Descriptor.SystemName);
+        ViewBag.Orders = _data.Where(_data.Orders, _ => true);
         return View(_data.Where(_data.Products, _ => true));
     }
 

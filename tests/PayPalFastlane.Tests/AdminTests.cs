@@ -96,8 +96,7 @@ public class AdminTests
         }
         finally
         {
-            var data = _store.Host.Services.GetRequiredService<NopData>();
-            data.Locked(() => data.Settings.RemoveAll(s => s.StoreId == 1));
+            _store.Data.Locked(() => _store.Data.Settings.RemoveAll(s => s.StoreId == 1));
         }
     }
 

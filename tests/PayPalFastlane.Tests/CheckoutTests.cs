@@ -21,7 +21,7 @@ public class CheckoutTests
         _store = store;
     }
 
-    private NopData Data => _store.Host.Services.GetRequiredService<NopData>();
+    private NopData Data => _store.Data;
 
     private async Task<Shopper> ShopperWithCartAsync(int productId = 1, int quantity = 1)
     {

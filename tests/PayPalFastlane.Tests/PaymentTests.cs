@@ -134,10 +134,9 @@ public class PaymentTests
         var shopper = new Shopper(_store);
         await shopper.AddToCartAsync(1);
         await shopper.ShipAsync();
-        var customerId = _store.Host.Services.GetRequiredService<Nop.Data.NopData>().Customers.Last().Id;
 
         var result = await _store.InScopeAsync(scope => scope.GetRequiredService<IPaymentMethod>().ProcessPaymentAsync(
-            new ProcessPaymentRequest { CustomerId = customerId, StoreId = 1, OrderGuid = Guid.NewGuid(), OrderTotal = 10 }));
+            new ProcessPaymentRequest { CustomerId = shopper.Customer.Id, StoreId = 1, OrderGuid = Guid.NewGuid(), OrderTotal = 10 }));
 
         Assert.Equal("The card payment token could not be found. Please enter your card again.", Assert.Single(result.Errors));
     }

@@ -34,7 +34,7 @@ public class Shopper
         get
         {
             var guid = Guid.Parse(_cookies.GetCookies(Client.BaseAddress)["Nop.customer"].Value);
-            return _store.Host.Services.GetRequiredService<NopData>().Customers.Single(c => c.CustomerGuid == guid);
+            return _store.Data.Where(_store.Data.Customers, c => c.CustomerGuid == guid).Single();
         }
     }
 
@@ -108,8 +108,7 @@ public static class StoreFixtureExtensions
 {
     public static Order Order(this StoreFixture store, int id)
     {
-        var data = store.Host.Services.GetRequiredService<NopData>();
-        return data.GetById(data.Orders, id);
+        return store.Data.GetById(store.Data.Orders, id);
     }
 
     /// <summary>Changes settings for all stores; disposing puts the former values back</summary>

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Nop.Core.Configuration;
+using Nop.Data;
 using Nop.Services.Configuration;
 using NopHost;
 using PayPalStandIn;
@@ -19,6 +20,9 @@ public sealed class StoreFixture : IAsyncLifetime
     public WebApplication Host { get; private set; }
     public string PayPalUrl { get; private set; }
     public string HostUrl { get; private set; }
+
+    /// <summary>The host's in-memory data</summary>
+    public NopData Data => Host.Services.GetRequiredService<NopData>();
 
     public static int FreePort()
     {

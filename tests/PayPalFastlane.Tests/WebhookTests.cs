@@ -72,7 +72,7 @@ public class WebhookTests : IAsyncLifetime
 
     private IList<string> Notes(Order order)
     {
-        var data = _store.Host.Services.GetService(typeof(Nop.Data.NopData)) as Nop.Data.NopData;
+        var data = _store.Data;
         return data.Where(data.OrderNotes, n => n.OrderId == order.Id).Select(n => n.Note).ToList();
     }
 
