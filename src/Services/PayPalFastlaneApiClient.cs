@@ -640,7 +640,12 @@ public class PayPalFastlaneApiClient
                 new WebhookEventType
                 {
                     Name = "CUSTOMER.MERCHANT-INTEGRATION.CAPABILITY-UPDATED"
-                }
+                },
+                new WebhookEventType { Name = "PAYMENT.CAPTURE.COMPLETED" },
+                new WebhookEventType { Name = "PAYMENT.CAPTURE.PENDING" },
+                new WebhookEventType { Name = "PAYMENT.CAPTURE.REFUNDED" },
+                new WebhookEventType { Name = "PAYMENT.AUTHORIZATION.CREATED" },
+                new WebhookEventType { Name = "PAYMENT.AUTHORIZATION.VOIDED" }
             }
         };
 

@@ -566,7 +566,7 @@ public class PayPalState
             return Json(new JObject { ["events"] = new JArray(_events.AsEnumerable().Reverse()) });
     }
 
-    /// <summary>Keeps a v2 event for a payment change and sends it to each registered webhook after the configured delay</summary>
+    /// <summary>Keeps a v2 event for a payment change and sends it to each webhook subscribed to it after the configured delay</summary>
     private void Publish(string eventType, string resourceType, JObject resource)
     {
         var webhookEvent = new JObject
@@ -606,7 +606,10 @@ public class PayPalState
         {
             string url;
             lock (_sync)
-                url = _webhooks.TryGetValue(webhookId, out var webhook) ? webhook["url"].ToString() : null;
+                url = _webhooks.TryGetValue(webhookId, out var webhook)
+                    && webhook["event_types"].Any(t => (string)t["name"] is "*" || (string)t["name"] == (string)webhookEvent["event_type"])
+                    ? webhook["url"].ToString() : null;
+            // PayPal sends a webhook only the event types it subscribed to
             if (url == null)
                 continue;
 
@@ -635,7 +638,7 @@ public class PayPalState
         return statuses;
     }
 
-    /// <summary>Sends a kept event again, now, to the given webhooks (all when none are given)</summary>
+    /// <summary>Sends a kept event again, now, to the given webhooks (all when none are given) that are subscribed to it</summary>
     public async Task<IResult> ResendEventAsync(string id, JObject body)
     {
         JObject webhookEvent;

@@ -110,6 +110,7 @@ public class AdminTests
         Assert.False(string.IsNullOrEmpty(webhookId));
         var webhook = JObject.Parse(await (await GetWebhookAtPayPalAsync(webhookId)).Content.ReadAsStringAsync());
         Assert.Equal($"{_store.HostUrl}/Plugins/FNS_PayPalFastLane/Controllers/WebhookListen", (string)webhook["url"]);
+        Assert.Contains(webhook["event_types"], t => (string)t["name"] == "PAYMENT.CAPTURE.COMPLETED");
 
         await PostConfigureAsync(admin, "deletewebhook");
         Assert.Equal("", (await _store.LoadSettingAsync<PayPalFastlaneSettings>()).WebhookId);
