@@ -73,7 +73,7 @@ public static class PayPalFastlaneDefaults
 
     private static readonly Dictionary<string, string> _texts = new()
     {
-        [Capture] = "PayPal Fastlane webhook: the capture is pending.",
+        [Capture] = "PayPal Fastlane webhook: the capture is completed.",
         [Auth] = "PayPal Fastlane webhook: the payment is authorized.",
         [PartialRefund] = "PayPal Fastlane webhook: the payment is refunded."
     };

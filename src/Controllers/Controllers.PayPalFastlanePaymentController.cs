@@ -27,6 +27,9 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
 
     public async Task ProcessWebhookEventAsync(string rawRequestString)
     {
+        if (!await _apiClient.VerifyWebhookSignatureAsync(Request.Headers, _paypalPaymentSettings.WebhookId, rawRequestString))
+            return;
+
         var webhookRefundEvent = JsonConvert.DeserializeObject<WebhookEventV2<RefundWebhookResource>>(rawRequestString);
         var refund = webhookRefundEvent?.Resource;
         if (refund is null)
@@ -55,7 +58,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                     if (_showDebugInfo)
                         await LogMessageAsync($"Refund processing error. Order isn't submitted by this plugin. Order ID={refund.CustomId}");
                 }
-                else if (order.PaymentStatus != PaymentStatus.Paid)
+                else if (order.PaymentStatus != PaymentStatus.Paid && order.PaymentStatus != PaymentStatus.PartiallyRefunded)
                 {
                     if (_showDebugInfo)
                         await LogMessageAsync($"Order # {order.Id} can't be refunded. Payment status is {order.PaymentStatus}");

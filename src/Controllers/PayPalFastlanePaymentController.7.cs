@@ -113,9 +113,9 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
                 case "completed":
                 case "partially_captured":
                     order.CaptureTransactionResult = authorizationResource.Status;
-                    order.OrderStatus = OrderStatus.Pending;
                     await _orderService.UpdateOrderAsync(order);
-                    await _orderProcessingService.CheckOrderStatusAsync(order);
+                    if (!authorizationResource.Status.Equals("partially_captured", StringComparison.OrdinalIgnoreCase) && _orderProcessingService.CanMarkOrderAsPaid(order))
+                        await _orderProcessingService.MarkOrderAsPaidAsync(order);
                     if (_showDebugInfo)
                         await InfoTrace($"{PayPalFastlaneDefaults.SystemName}. Order #{order.Id}. Captured via Fastlane. Status: {authorizationResource.Status}");
 

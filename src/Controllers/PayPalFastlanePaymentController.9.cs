@@ -20,6 +20,9 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
 {
     public async Task ProcessWebhook(string rawRequestString)
     {
+        if (!await _apiClient.VerifyWebhookSignatureAsync(Request.Headers, _paypalPaymentSettings.WebhookId, rawRequestString))
+            return;
+
         var webhookEvent = Newtonsoft.Json.JsonConvert.DeserializeObject<WebhookEvent>(rawRequestString);
         var sale = Newtonsoft.Json.JsonConvert.DeserializeObject<Sale>(webhookEvent.Resource.ToString());
 
@@ -50,7 +53,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
 
             switch (sale.State?.ToLowerInvariant())
             {
-                case "captured":
+                case "completed":
                     {
                         decimal.TryParse(sale.Amount?.Total, NumberStyles.Any, CultureInfo.InvariantCulture,
                             out var webhookTotal);
@@ -76,7 +79,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                         }
                         break;
                     }
-                case "declined":
+                case "denied":
                     {
                         var message =
                             $"PayPal Fastlane webhook - payment declined{(sale.FmfDetails != null ? $" ({sale.FmfDetails.Name}) {sale.FmfDetails.Description}" : "")}";

@@ -433,7 +433,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
 
         if (order != null)
         {
-            if (string.Equals(capture.Status, "PENDING", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(capture.Status, "COMPLETED", StringComparison.OrdinalIgnoreCase))
             {
                 await _orderService.InsertOrderNoteAsync(new OrderNote
                 {
@@ -446,7 +446,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                 if (_orderProcessingService.CanMarkOrderAsPaid(order))
                 {
                     // mark order as paid
-                    order.AuthorizationTransactionId = capture.Id;
+                    order.CaptureTransactionId = capture.Id;
                     await _orderService.UpdateOrderAsync(order);
                     await _orderProcessingService.MarkOrderAsPaidAsync(order);
                 }
@@ -467,7 +467,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
 
         if (order != null)
         {
-            if (string.Equals(authorization.Status, "SUCCESS", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(authorization.Status, "CREATED", StringComparison.OrdinalIgnoreCase))
             {
                 order.PaymentStatus = PaymentStatus.Authorized;
                 order.AuthorizationTransactionId = authorization.Id;
@@ -479,6 +479,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                     DisplayToCustomer = false,
                     CreatedOnUtc = DateTime.UtcNow
                 });
+                await _orderService.UpdateOrderAsync(order);
             }
 
             var transactions = await _customerService.GetCustomerByIdAsync(order.CustomerId);
@@ -495,7 +496,9 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
 
         if (order != null)
         {
-            order.PaymentStatus = PaymentStatus.Refunded;
+            var (orderTotal, _) = await _payPalService.ConvertOrderAmountAsync(order.OrderTotal, _paypalPaymentSettings.SupportMultiCurrency, order);
+            order.PaymentStatus = decimal.TryParse(refund.Amount?.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out var refundedAmount) && refundedAmount < orderTotal
+                ? PaymentStatus.PartiallyRefunded : PaymentStatus.Refunded;
             await _orderService.InsertOrderNoteAsync(new OrderNote
             {
                 OrderId = order.Id,

@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using System.Net;
 using System.Net.Http.Json;
 using MelveVo.Plugin.Payments.PayPalFastlane;
@@ -169,50 +170,76 @@ public class WebhookTests : IAsyncLifetime
         var partly = await PlaceOrderAsync();
         var full = await PlaceOrderAsync();
 
-        var refund = await AtPayPalAsync($"/v2/payments/captures/{partly.CaptureTransactionId}/refund", new { amount = new { currency_code = "USD", value = "5.00" } });
-        await SendEventAsync("PAYMENT.CAPTURE.REFUNDED", (string)refund["id"]);
-        refund = await AtPayPalAsync($"/v2/payments/captures/{full.CaptureTransactionId}/refund");
+        for (var i = 0; i < 2; i++)
+        {
+            var part = await AtPayPalAsync($"/v2/payments/captures/{partly.CaptureTransactionId}/refund", new { amount = new { currency_code = "USD", value = "5.00" } });
+            await SendEventAsync("PAYMENT.CAPTURE.REFUNDED", (string)part["id"]);
+        }
+        var refund = await AtPayPalAsync($"/v2/payments/captures/{full.CaptureTransactionId}/refund");
         await SendEventAsync("PAYMENT.CAPTURE.REFUNDED", (string)refund["id"]);
 
-        Assert.Equal((PaymentStatus.PartiallyRefunded, 5m), (partly.PaymentStatus, partly.RefundedAmount));
-        Assert.Contains(Notes(partly), n => n == "The Order was partially refunded by PayPal Fastlane. Amount: 5.00");
+        Assert.Equal((PaymentStatus.PartiallyRefunded, 10m), (partly.PaymentStatus, partly.RefundedAmount));
+        Assert.Equal(2, Notes(partly).Count(n => n == "The Order was partially refunded by PayPal Fastlane. Amount: 5.00"));
         Assert.Equal((PaymentStatus.Refunded, full.OrderTotal), (full.PaymentStatus, full.RefundedAmount));
     }
 
     [Fact]
-    public async Task ProcessWebhookEvent_takes_a_refund_event()
+    public async Task ProcessWebhookEvent_takes_a_refund_event_only_as_paypal_signed_it()
     {
         await using var _ = await _store.ChangeSettingsAsync<PayPalFastlaneSettings>(s => s.TransactMode = TransactMode.AuthorizeAndCapture);
         var order = await PlaceOrderAsync();
         var refund = await AtPayPalAsync($"/v2/payments/captures/{order.CaptureTransactionId}/refund");
         var events = JObject.Parse(await _payPal.GetStringAsync("/v1/notifications/webhooks-events"));
         var refundEvent = events["events"].First(e => (string)e["resource"]["id"] == (string)refund["id"]);
+        HttpRequestMessage Post() => new(HttpMethod.Post, "/PayPalFastlanePayment/ProcessWebhookEvent") { Content = Shopper.Form(("rawRequestString", refundEvent.ToString())) };
 
-        (await _admin.Client.PostAsync("/PayPalFastlanePayment/ProcessWebhookEvent", Shopper.Form(("rawRequestString", refundEvent.ToString())))).EnsureSuccessStatusCode();
+        (await _admin.Client.SendAsync(Post())).EnsureSuccessStatusCode();
+        Assert.Equal(PaymentStatus.Paid, order.PaymentStatus);
 
+        var (webhookId, headers) = await RelayAsync((string)refundEvent["id"]);
+        await using var __ = await _store.ChangeSettingsAsync<PayPalFastlaneSettings>(s => s.WebhookId = webhookId);
+        var signed = Post();
+        foreach (var name in headers.AllKeys.Where(k => k.StartsWith("PAYPAL-", StringComparison.OrdinalIgnoreCase)))
+            signed.Headers.Add(name, headers[name]);
+        (await _admin.Client.SendAsync(signed)).EnsureSuccessStatusCode();
         Assert.Equal(PaymentStatus.Refunded, order.PaymentStatus);
     }
 
+    /// <summary>Has the stand-in deliver an event to a webhook of a relay's; returns the webhook and the delivery's headers</summary>
+    private async Task<(string WebhookId, NameValueCollection Headers)> RelayAsync(string eventId)
+    {
+        using var relay = new HttpListener();
+        var url = $"http://127.0.0.1:{StoreFixture.FreePort()}/";
+        relay.Prefixes.Add(url);
+        relay.Start();
+        var webhookId = (string)(await AtPayPalAsync("/v1/notifications/webhooks", new { url, event_types = new[] { new { name = "*" } } }))["id"];
+        var delivery = relay.GetContextAsync();
+        var resend = AtPayPalAsync($"/v1/notifications/webhooks-events/{eventId}/resend", new { webhook_ids = new[] { webhookId } });
+        var context = await delivery;
+        context.Response.Close();
+        await resend;
+        await _payPal.DeleteAsync($"/v1/notifications/webhooks/{webhookId}");
+        return (webhookId, context.Request.Headers);
+    }
+
     [Fact]
-    public async Task ProcessWebhook_pays_on_a_captured_sale_and_notes_a_declined_one()
+    public async Task ProcessWebhook_takes_no_sale_event_that_paypal_did_not_sign()
     {
         var order = await PlaceOrderAsync();
-        string Sale(string state, decimal total) => new JObject
+        string Sale(string state) => new JObject
         {
             ["resource_type"] = "sale",
             ["resource"] = new JObject
             {
                 ["id"] = "SALE-" + state, ["state"] = state, ["invoice_number"] = order.OrderGuid.ToString(),
-                ["amount"] = new JObject { ["total"] = total.ToString(System.Globalization.CultureInfo.InvariantCulture), ["currency"] = "USD" },
-                ["fmf_details"] = new JObject { ["name"] = "Risk filter", ["description"] = "Too risky" }
+                ["amount"] = new JObject { ["total"] = order.OrderTotal.ToString(System.Globalization.CultureInfo.InvariantCulture), ["currency"] = "USD" }
             }
         }.ToString();
 
-        await _admin.Client.PostAsync("/PayPalFastlanePayment/ProcessWebhook", Shopper.Form(("rawRequestString", Sale("declined", order.OrderTotal))));
-        Assert.Contains(Notes(order), n => n == "PayPal Fastlane webhook - payment declined (Risk filter) Too risky");
-        Assert.Equal(PaymentStatus.Authorized, order.PaymentStatus);
+        foreach (var state in new[] { "completed", "denied" })
+            (await _admin.Client.PostAsync("/PayPalFastlanePayment/ProcessWebhook", Shopper.Form(("rawRequestString", Sale(state))))).EnsureSuccessStatusCode();
 
-        await _admin.Client.PostAsync("/PayPalFastlanePayment/ProcessWebhook", Shopper.Form(("rawRequestString", Sale("captured", order.OrderTotal))));
-        Assert.Equal((PaymentStatus.Paid, "SALE-captured"), (order.PaymentStatus, order.CaptureTransactionId));
+        Assert.Equal(PaymentStatus.Authorized, order.PaymentStatus);
+        Assert.DoesNotContain(Notes(order), n => n.StartsWith("PayPal Fastlane webhook"));
     }
 }
