@@ -277,6 +277,14 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                         await _zendatraLogger.LogMessageAsync($"Using shipping address as billing. BillingAddressId: {customer.BillingAddressId}");
                     }
                 }
+                else
+                {
+                    return Json(new SaveAddressResponse
+                    {
+                        Success = false,
+                        Error = "No billing address or shipping address available"
+                    });
+                }
             }
             else if (request?.BillingAddress != null)
             {

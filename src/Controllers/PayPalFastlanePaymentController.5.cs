@@ -109,7 +109,9 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
                     if (pickUpPoint == null)
                     {
                         await InfoTrace(debug.ToString());
-                        return false;
+                        await _genericAttributeService.SaveAttributeAsync<ShippingOption>(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, null, store.Id);
+                        await _genericAttributeService.SaveAttributeAsync<PickupPoint>(customer, NopCustomerDefaults.SelectedPickupPointAttribute, null, store.Id);
+                        return true;
                     }
 
                     var shippingOption = new ShippingOption
@@ -152,7 +154,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
                 if (chosenShippingOption == null)
                 {
                     debug.AppendLine($"Fetching fetch available options from service");
-                    var response = await _shippingService.GetShippingOptionsAsync(cart, await _addressService.GetAddressByIdAsync((int)customer.ShippingAddressId), customer, splittedOptionValue, store.Id);
+                    var response = await _shippingService.GetShippingOptionsAsync(cart, await _addressService.GetAddressByIdAsync(customer.ShippingAddressId ?? 0), customer, splittedOptionValue, store.Id);
                     var availableShippingOptions = response.ShippingOptions.ToList();
 
                     debug.AppendLine($"Fetched {availableShippingOptions.Count()} shipping options:");

@@ -202,7 +202,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
         try
         {
             var countryCode = fastlaneAddress?.AddressCountryCode;
-            var country = await _countryService.GetCountryByThreeLetterCodeAsync(countryCode);            
+            var country = await _countryService.GetCountryByThreeLetterCodeAsync(countryCode) ?? await _countryService.GetCountryByTwoLetterIsoCodeAsync(countryCode);            
 
             var existingAddress = isBillingAddress
                 ? await _customerService.GetAddressByIdAsync(customer.BillingAddressId ?? 0)
@@ -245,7 +245,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                             Address2 = fastlaneAddress.AddressLine2,
                             City = fastlaneAddress.AdminArea2,
                             ZipPostalCode = fastlaneAddress.PostalCode,
-                            CountryId = country.Id,
+                            CountryId = country?.Id,
                             StateProvinceId = state?.Id,
                             PhoneNumber = fastlaneAddress.PhoneNumber,
                             CreatedOnUtc = DateTime.UtcNow

@@ -383,7 +383,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Services
             var addCvv = !string.IsNullOrWhiteSpace(processorResponse?.CvvCode)
                 && !customValues.TryGetValue(PayPalFastlaneDefaults.Cvv2ResultCustomValue, out _);
 
-            if (!addAvs && !addCvv)
+            if (!addAvs && !addCvv && (!PayPalFastlaneApiClient.IsValidOrderId(paypalOrderId) || customValues.TryGetValue(PayPalFastlaneDefaults.PaidWithCustomValue, out _)))
             {
                 return false;
             }

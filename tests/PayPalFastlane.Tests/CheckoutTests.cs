@@ -146,6 +146,7 @@ public class CheckoutTests
     public async Task GetOrderTotals_applies_the_chosen_shipping_method()
     {
         Assert.Equal("Shopping cart is empty", (string)(await new Shopper(_store).PostAsync("GetOrderTotals", new { }))["error"]);
+        Assert.True((bool)(await (await ShopperWithCartAsync()).PostAsync("GetOrderTotals", new { ShippingOption = Shopper.Ground }))["success"]);
         var shopper = await ShopperWithCartAsync(1, 2);
         await shopper.AddToCartAsync(2);
         await using var _ = await _store.ChangeSettingsAsync<PayPalFastlaneSettings>(s => s.AdditionalFee = 2);
