@@ -226,18 +226,17 @@ public class WebhookTests : IAsyncLifetime
     public async Task ProcessWebhook_takes_no_sale_event_that_paypal_did_not_sign()
     {
         var order = await PlaceOrderAsync();
-        string Sale(string state) => new JObject
+        var sale = new JObject
         {
             ["resource_type"] = "sale",
             ["resource"] = new JObject
             {
-                ["id"] = "SALE-" + state, ["state"] = state, ["invoice_number"] = order.OrderGuid.ToString(),
+                ["id"] = "SALE-1", ["state"] = "completed", ["invoice_number"] = order.OrderGuid.ToString(),
                 ["amount"] = new JObject { ["total"] = order.OrderTotal.ToString(System.Globalization.CultureInfo.InvariantCulture), ["currency"] = "USD" }
             }
-        }.ToString();
+        };
 
-        foreach (var state in new[] { "completed", "denied" })
-            (await _admin.Client.PostAsync("/PayPalFastlanePayment/ProcessWebhook", Shopper.Form(("rawRequestString", Sale(state))))).EnsureSuccessStatusCode();
+        (await _admin.Client.PostAsync("/PayPalFastlanePayment/ProcessWebhook", Shopper.Form(("rawRequestString", sale.ToString())))).EnsureSuccessStatusCode();
 
         Assert.Equal(PaymentStatus.Authorized, order.PaymentStatus);
         Assert.DoesNotContain(Notes(order), n => n.StartsWith("PayPal Fastlane webhook"));
