@@ -24,19 +24,19 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
 {
     public class PayPalFastlaneSettingsController : BaseAdminController
     {
-        private readonly ISettingService _ss;
-        private readonly IStaticCacheManager _sm;
-        private readonly ILocalizationService _ls;
-        private readonly INotificationService _ns;
+        private readonly ISettingService _settingService;
+        private readonly IStaticCacheManager _staticCacheManager;
+        private readonly ILocalizationService _localizationService;
+        private readonly INotificationService _notificationService;
         private readonly IStoreService _stores;
-        private readonly IStoreContext _swc;
+        private readonly IStoreContext _storeContext;
         private readonly IWebHelper _webHelper;
         private readonly ILogger _logger;
 
         private readonly PayPalFastlaneApiClient _apiClient;
         private bool _showDebugInfo;
         private readonly TestDataPlugin _ExpiredTestData;
-        private readonly ZENDATRALogger _fnss;
+        private readonly ZENDATRALogger _zendatraLogger;
 
         public PayPalFastlaneSettingsController(
             ISettingService settingService,
@@ -50,38 +50,38 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
             PayPalFastlaneApiClient apiClient,
             PayPalFastlaneSettings payPalFastlaneSettings,
             TestDataPlugin pcpExpiredTestData,
-            ZENDATRALogger fnsLogger)
+            ZENDATRALogger zendatraLogger)
         {
-            _ss = settingService;
-            _sm = staticCacheManager;
-            _ls = localizationService;
-            _ns = notificationService;
+            _settingService = settingService;
+            _staticCacheManager = staticCacheManager;
+            _localizationService = localizationService;
+            _notificationService = notificationService;
             _stores = storeService;
-            _swc = storeContext;
+            _storeContext = storeContext;
             _webHelper = webHelper;
             _logger = logger;
             _apiClient = apiClient;
             _ExpiredTestData = pcpExpiredTestData;
             _showDebugInfo = payPalFastlaneSettings.showDebugInfo;
-            _fnss = fnsLogger;
+            _zendatraLogger = zendatraLogger;
         }
 
         private async Task WriteDebugAsync(string message)
         {
-            if (_showDebugInfo && _fnss != null)
+            if (_showDebugInfo && _zendatraLogger != null)
             {
-                await _fnss.LogMessageAsync(message);
+                await _zendatraLogger.LogMessageAsync(message);
             }
         }
 
         private void ErrorNotification(string message, bool persistForTheNextRequest = true)
         {
-            _ns.ErrorNotification(message, persistForTheNextRequest);
+            _notificationService.ErrorNotification(message, persistForTheNextRequest);
         }
 
         private void SuccessNotification(string message, bool persistForTheNextRequest = true)
         {
-            _ns.SuccessNotification(message, persistForTheNextRequest);
+            _notificationService.SuccessNotification(message, persistForTheNextRequest);
         }
 
         private string GetDebug(string add)
@@ -134,10 +134,10 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
             await InstallLocaleResources.UpdateAsync();
 
             // Bewaar actuele winkel scope
-            var storeScope = await _swc.GetActiveStoreScopeConfigurationAsync();
+            var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
 
             // laad settings
-            var payPalFastlaneSettings = await _ss.LoadSettingAsync<PayPalFastlaneSettings>(storeScope);
+            var payPalFastlaneSettings = await _settingService.LoadSettingAsync<PayPalFastlaneSettings>(storeScope);
 
             var storeLocation = _webHelper.GetStoreLocation();
 
@@ -170,14 +170,14 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
 
             if (storeScope > 0)
             {
-                model.ClientId_OverrideForStore = await _ss.SettingExistsAsync(payPalFastlaneSettings, x => x.ClientId, storeScope);
-                model.ClientSecret_OverrideForStore = await _ss.SettingExistsAsync(payPalFastlaneSettings, x => x.ClientSecret, storeScope);
-                model.Domain_OverrideForStore = await _ss.SettingExistsAsync(payPalFastlaneSettings, x => x.Domain, storeScope);
-                model.TransactModeId_OverrideForStore = await _ss.SettingExistsAsync(payPalFastlaneSettings, x => x.TransactMode, storeScope);
-                model.UseSandbox_OverrideForStore = await _ss.SettingExistsAsync(payPalFastlaneSettings, x => x.UseSandbox, storeScope);
-                model.SupportMultiCurrency_OverrideForStore = await _ss.SettingExistsAsync(payPalFastlaneSettings, x => x.SupportMultiCurrency, storeScope);
-                model.AdditionalFee_OverrideForStore = await _ss.SettingExistsAsync(payPalFastlaneSettings, x => x.AdditionalFee, storeScope);
-                model.AdditionalFeePercentage_OverrideForStore = await _ss.SettingExistsAsync(payPalFastlaneSettings, x => x.AdditionalFeePercentage, storeScope);
+                model.ClientId_OverrideForStore = await _settingService.SettingExistsAsync(payPalFastlaneSettings, x => x.ClientId, storeScope);
+                model.ClientSecret_OverrideForStore = await _settingService.SettingExistsAsync(payPalFastlaneSettings, x => x.ClientSecret, storeScope);
+                model.Domain_OverrideForStore = await _settingService.SettingExistsAsync(payPalFastlaneSettings, x => x.Domain, storeScope);
+                model.TransactModeId_OverrideForStore = await _settingService.SettingExistsAsync(payPalFastlaneSettings, x => x.TransactMode, storeScope);
+                model.UseSandbox_OverrideForStore = await _settingService.SettingExistsAsync(payPalFastlaneSettings, x => x.UseSandbox, storeScope);
+                model.SupportMultiCurrency_OverrideForStore = await _settingService.SettingExistsAsync(payPalFastlaneSettings, x => x.SupportMultiCurrency, storeScope);
+                model.AdditionalFee_OverrideForStore = await _settingService.SettingExistsAsync(payPalFastlaneSettings, x => x.AdditionalFee, storeScope);
+                model.AdditionalFeePercentage_OverrideForStore = await _settingService.SettingExistsAsync(payPalFastlaneSettings, x => x.AdditionalFeePercentage, storeScope);
             }
 
             await ShowAboutLicenceAsync();
@@ -195,10 +195,10 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
                 return await Configure();
 
             // Bewaar actuele winkel scope
-            var storeScope = await _swc.GetActiveStoreScopeConfigurationAsync();
+            var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
 
             // load settings
-            var payPalFastlaneSettings = await _ss.LoadSettingAsync<PayPalFastlaneSettings>(storeScope);
+            var payPalFastlaneSettings = await _settingService.LoadSettingAsync<PayPalFastlaneSettings>(storeScope);
 
             var storeLocation = _webHelper.GetStoreLocation();
 
@@ -221,13 +221,13 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
             payPalFastlaneSettings.showDebugInfo = model.showDebugInfo;
             payPalFastlaneSettings.SerialNumber = string.IsNullOrEmpty(model.SerialNumber) ? "" : model.SerialNumber.Trim();
 
-            await _ss.SaveSettingAsync(payPalFastlaneSettings, x => x.showDebugInfo, 0, false);
-            await _ss.SaveSettingAsync(payPalFastlaneSettings, x => x.SerialNumber, 0, false);
+            await _settingService.SaveSettingAsync(payPalFastlaneSettings, x => x.showDebugInfo, 0, false);
+            await _settingService.SaveSettingAsync(payPalFastlaneSettings, x => x.SerialNumber, 0, false);
 
-            await _ss.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.ClientId, model.ClientId_OverrideForStore, storeScope, false);
-            await _ss.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.ClientSecret, model.ClientSecret_OverrideForStore, storeScope, false);
-            await _ss.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.Domain, model.Domain_OverrideForStore, storeScope, false);
-            await _ss.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.TransactMode, model.TransactModeId_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.ClientId, model.ClientId_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.ClientSecret, model.ClientSecret_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.Domain, model.Domain_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.TransactMode, model.TransactModeId_OverrideForStore, storeScope, false);
 
             // De webhook volgt de override van de ClientId, of blijft per winkel als die al bestaat.
             var overrideWebhookId = model.ClientId_OverrideForStore;
@@ -235,24 +235,24 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
             if (!overrideWebhookId && storeScope > 0)
             {
                 // ClientId overschrijven is uitgeschakeld maar de winkelomvang is hoger dan nul.
-                overrideWebhookId = await _ss.SettingExistsAsync(payPalFastlaneSettings, x => x.WebhookId, storeScope);
+                overrideWebhookId = await _settingService.SettingExistsAsync(payPalFastlaneSettings, x => x.WebhookId, storeScope);
             }
 
             // Sla nu opnieuw op.
-            await _ss.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.WebhookId, overrideWebhookId, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.WebhookId, overrideWebhookId, storeScope, false);
 
-            await _ss.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.UseSandbox, model.UseSandbox_OverrideForStore, storeScope, false);
-            await _ss.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.SupportMultiCurrency, model.SupportMultiCurrency_OverrideForStore, storeScope, false);
-            await _ss.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.AdditionalFee, model.AdditionalFee_OverrideForStore, storeScope, false);
-            await _ss.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.AdditionalFeePercentage, model.AdditionalFeePercentage_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.UseSandbox, model.UseSandbox_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.SupportMultiCurrency, model.SupportMultiCurrency_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.AdditionalFee, model.AdditionalFee_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.AdditionalFeePercentage, model.AdditionalFeePercentage_OverrideForStore, storeScope, false);
 
-            await _ss.ClearCacheAsync();
+            await _settingService.ClearCacheAsync();
 
-            await _sm.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
+            await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
 
             await _ExpiredTestData.RefreshRegisterAsync();
 
-            var message = await _ls.GetResourceAsync("changessaved");
+            var message = await _localizationService.GetResourceAsync("changessaved");
 
             SuccessNotification(message);
 
@@ -265,19 +265,19 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
         public async Task<IActionResult> GetWebhookId(ConfigurationModel model)
         {
             // Bewaar actuele winkel scope
-            var storeScope = await _swc.GetActiveStoreScopeConfigurationAsync();
+            var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
 
-            var payPalFastlaneSettings = await _ss.LoadSettingAsync<PayPalFastlaneSettings>(storeScope);
+            var payPalFastlaneSettings = await _settingService.LoadSettingAsync<PayPalFastlaneSettings>(storeScope);
 
             payPalFastlaneSettings.WebhookId = await CreateWebhookAsync(payPalFastlaneSettings);
 
-            await _ss.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.WebhookId, true, storeScope, true);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.WebhookId, true, storeScope, true);
 
-            await _sm.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
+            await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
 
             if (string.IsNullOrEmpty(payPalFastlaneSettings.WebhookId))
             {
-                var message = await _ls.GetResourceAsync("Admin.Plugins.MelveVo.PayPalFastlane.CreateWebhookFailed");
+                var message = await _localizationService.GetResourceAsync("Admin.Plugins.MelveVo.PayPalFastlane.CreateWebhookFailed");
                 ErrorNotification(message); //WebhookId creation failed.
             }
 
@@ -290,10 +290,10 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
         public async Task<IActionResult> DeleteWebhook(ConfigurationModel model)
         {
             // Bewaar actuele winkel scope
-            var storeScope = await _swc.GetActiveStoreScopeConfigurationAsync();
+            var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
 
             // load settings
-            var payPalFastlaneSettings = await _ss.LoadSettingAsync<PayPalFastlaneSettings>(storeScope);
+            var payPalFastlaneSettings = await _settingService.LoadSettingAsync<PayPalFastlaneSettings>(storeScope);
 
             if (string.IsNullOrEmpty(payPalFastlaneSettings.WebhookId))
             {
@@ -306,15 +306,15 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
             {
                 payPalFastlaneSettings.WebhookId = "";
 
-                await _ss.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.WebhookId, true, storeScope, true);
+                await _settingService.SaveSettingOverridablePerStoreAsync(payPalFastlaneSettings, x => x.WebhookId, true, storeScope, true);
 
-                await _ss.ClearCacheAsync();
+                await _settingService.ClearCacheAsync();
 
-                await _sm.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
+                await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
             }
             else
             {
-                var message = await _ls.GetResourceAsync("Admin.Plugins.MelveVo.PayPalFastlane.DeleteWebhookFailed");
+                var message = await _localizationService.GetResourceAsync("Admin.Plugins.MelveVo.PayPalFastlane.DeleteWebhookFailed");
                 ErrorNotification(message); //WebhookId deletion failed.
             }
 
@@ -325,18 +325,18 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
         [HttpPost]
         public IActionResult ClearLogFile()
         {
-            _fnss.ClearLogFile();
+            _zendatraLogger.ClearLogFile();
             return RedirectToAction("Configure", "PayPalFastlaneSettings", new { area = AreaNames.ADMIN });
         }
 
         [CheckPermission(StandardPermission.Configuration.MANAGE_PAYMENT_METHODS)]
         public async Task<IActionResult> GetLogFile()
         {
-            var bytes = await _fnss.ReadAllBytesAsync();
+            var bytes = await _zendatraLogger.ReadAllBytesAsync();
 
             if (bytes != null)
             {
-                return File(bytes, "text/plain", Path.GetFileName(_fnss.GetLogFilePath()));
+                return File(bytes, "text/plain", Path.GetFileName(_zendatraLogger.GetLogFilePath()));
             }
             // Als er geen bestand is, stuur dan terug naar de instellingspagina
             return RedirectToAction("Configure", "PayPalFastlaneSettings", new { area = AreaNames.ADMIN });
@@ -369,7 +369,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
         private async Task<string> CreateWebhookAsync(PayPalFastlaneSettings payPalFastlaneSettings)
         {
             // Bewaar actuele winkel scope
-            var storeScope = await _swc.GetActiveStoreScopeConfigurationAsync();
+            var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
 
             _apiClient.UseSettings(payPalFastlaneSettings);
 
@@ -391,7 +391,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
                 }
                 else
                 {
-                    store = await _swc.GetCurrentStoreAsync();
+                    store = await _storeContext.GetCurrentStoreAsync();
                 }
 
                 var storeLocation = store.Url.Trim().TrimEnd('/');
