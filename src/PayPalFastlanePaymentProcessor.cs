@@ -43,7 +43,7 @@ public class PayPalFastlanePaymentProcessor : BasePlugin, IPaymentMethod
     private readonly PayPalFastlaneSettings _paypalPaymentSettings;
     private readonly PayPalFastlaneApiClient _apiClient;
     private readonly bool _showDebugInfo;
-    private readonly ZENDATRALogger? _fnsLogger;
+    private readonly ZENDATRALogger? _zendatraLogger;
 
     public PayPalFastlanePaymentProcessor(ILocalizationService localizationService,
         ISettingService settingService,
@@ -71,7 +71,7 @@ public class PayPalFastlanePaymentProcessor : BasePlugin, IPaymentMethod
         this._paypalPaymentSettings = paypalPaymentSettings;
         this._apiClient = apiClient;
         this._showDebugInfo = this._paypalPaymentSettings.showDebugInfo;
-        this._fnsLogger = new ZENDATRALogger(_showDebugInfo);
+        this._zendatraLogger = new ZENDATRALogger(_showDebugInfo);
     }
     #endregion
 
@@ -106,8 +106,8 @@ public class PayPalFastlanePaymentProcessor : BasePlugin, IPaymentMethod
     }
     private async Task LogDebugAsync(string message)
     {
-        if (_showDebugInfo && _fnsLogger != null)
-            await _fnsLogger.LogMessageAsync(message); ;
+        if (_showDebugInfo && _zendatraLogger != null)
+            await _zendatraLogger.LogMessageAsync(message);
     }
 
     private static void ApplyCaptureResult(ProcessPaymentResult result, CaptureDetail capture)
@@ -300,7 +300,7 @@ public class PayPalFastlanePaymentProcessor : BasePlugin, IPaymentMethod
         catch (PayPalApiException ex)
         {
             if (_showDebugInfo)
-                await _fnsLogger.LogMessageAsync($"{ex.Message}, Response: {ex.ResponseContent}");
+                await _zendatraLogger.LogMessageAsync($"{ex.Message}, Response: {ex.ResponseContent}");
             result.AddError(ex.Message);
         }
 
