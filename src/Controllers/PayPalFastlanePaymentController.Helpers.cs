@@ -21,10 +21,10 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
 {
     public partial class PayPalFastlanePaymentController : BasePaymentController
     {
-        private async Task<string> FormatPriceForWebhookAsync(decimal price)
+        private async Task<string> FormatShippingPriceAsync(decimal price)
         {
-            var primaryStoreCurrency = await _workContext.GetWorkingCurrencyAsync();
-            var displayPrice = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(price, primaryStoreCurrency);
+            var workingCurrency = await _workContext.GetWorkingCurrencyAsync();
+            var displayPrice = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(price, workingCurrency);
 
             return await _priceFormatter.FormatShippingPriceAsync(displayPrice, true);
         }

@@ -71,18 +71,18 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
 
             // Subtotal
             var (subTotalDiscount, _, subTotalWithoutDiscount, _, _) = await _orderTotalCalculationService.GetShoppingCartSubTotalAsync(cart, includingTax);
-            response.Subtotal = await GetEstimatedTaxFormattedAsync(subTotalWithoutDiscount);
+            response.Subtotal = await FormatPriceAsync(subTotalWithoutDiscount);
             
             if (subTotalDiscount > decimal.Zero)
             {
-                response.SubTotalDiscount = "-" + await GetEstimatedTaxFormattedAsync(subTotalDiscount);
+                response.SubTotalDiscount = "-" + await FormatPriceAsync(subTotalDiscount);
             }
 
             // Shipping
             var shippingTotal = await _orderTotalCalculationService.GetShoppingCartShippingTotalAsync(cart);
             if (shippingTotal.HasValue)
             {
-                response.Shipping = await FormatPriceForWebhookAsync(shippingTotal.Value);
+                response.Shipping = await FormatShippingPriceAsync(shippingTotal.Value);
             }
 
             // Payment method additional fee
@@ -92,7 +92,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             {
                 var (paymentMethodAdditionalFeeExclTax, _) = await _taxService.GetPaymentMethodAdditionalFeeAsync(paymentMethodAdditionalFee, 
                     customer);
-                response.PaymentMethodAdditionalFee = await GetEstimatedTaxFormattedAsync(paymentMethodAdditionalFeeExclTax);
+                response.PaymentMethodAdditionalFee = await FormatPriceAsync(paymentMethodAdditionalFeeExclTax);
             }
 
             // Tax
@@ -107,7 +107,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                 if (taxAmount != decimal.Zero || !_taxSettings.HideZeroTax)
                 {
                     displayTax = true;
-                    taxTotal = await GetEstimatedTaxFormattedAsync(taxAmount);
+                    taxTotal = await FormatPriceAsync(taxAmount);
                 }
             }
 
@@ -121,7 +121,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             // Order discount
             if (orderTotalDiscountAmount > decimal.Zero)
             {
-                response.OrderTotalDiscount = "-" + await GetEstimatedTaxFormattedAsync(orderTotalDiscountAmount);
+                response.OrderTotalDiscount = "-" + await FormatPriceAsync(orderTotalDiscountAmount);
             }
 
             // Gift cards
@@ -138,8 +138,8 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                         response.GiftCards.Add(new GiftCardDto
                         {
                             CouponCode = gc.GiftCard.GiftCardCouponCode,
-                            Amount = "-" + await GetEstimatedTaxFormattedAsync(gc.AmountCanBeUsed),
-                            Remaining = await GetEstimatedTaxFormattedAsync(remainingAmountBase)
+                            Amount = "-" + await FormatPriceAsync(gc.AmountCanBeUsed),
+                            Remaining = await FormatPriceAsync(remainingAmountBase)
                         });
                     }
                 }
@@ -149,13 +149,13 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             if (redeemedRewardPoints > 0)
             {
                 response.RedeemedRewardPoints = redeemedRewardPoints;
-                response.RedeemedRewardPointsAmount = "-" + await GetEstimatedTaxFormattedAsync(redeemedRewardPointsAmount);
+                response.RedeemedRewardPointsAmount = "-" + await FormatPriceAsync(redeemedRewardPointsAmount);
             }
 
             // Order total
             if (orderTotal.HasValue)
             {
-                response.Total = await GetEstimatedTaxFormattedAsync(orderTotal.Value);
+                response.Total = await FormatPriceAsync(orderTotal.Value);
                 
                 // Calculate reward points to be earned from this purchase
                 if (_rewardPointsSettings.Enabled && _rewardPointsSettings.PointsForPurchases_Amount > decimal.Zero)

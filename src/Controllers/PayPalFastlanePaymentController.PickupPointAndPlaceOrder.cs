@@ -258,17 +258,16 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
     }
 
     /// <summary>
-    /// Creates string value (price with currency sign) representing order tax. 
+    /// Creates string value (price with currency sign) representing a price in the working currency. 
     /// </summary>
     /// <param name="price"></param>
     /// <returns></returns>
-    private async Task<string> GetEstimatedTaxFormattedAsync(decimal price)
+    private async Task<string> FormatPriceAsync(decimal price)
     {
         var workingCurrency = await _workContext.GetWorkingCurrencyAsync();
-        var tax = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(price, workingCurrency);
+        var displayPrice = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(price, workingCurrency);
 
-        var formattedAmount = await _priceFormatter.FormatPriceAsync(tax, true, false);
-        return formattedAmount;
+        return await _priceFormatter.FormatPriceAsync(displayPrice, true, false);
     }
 
     #endregion

@@ -66,7 +66,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
                     return Json(new GetShippingMethodsResponse { Success = false, Error = "Shipping address is null" });
                 }
 
-                var shippingOptionsResponse = (await _shippingService.GetShippingOptionsAsync(cart, shippingAddress, currentCustomer, "", currentStore.Id));
+                var shippingOptionsResponse = await _shippingService.GetShippingOptionsAsync(cart, shippingAddress, currentCustomer, "", currentStore.Id);
 
                 if (!shippingOptionsResponse.Success)
                 {
@@ -93,11 +93,9 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
                 {
                     var price = (await _orderTotalCalculationService.AdjustShippingRateAsync(option.Rate, cart)).shippingRate;
 
-                    var response = await GetShippingPriceAsync(price, currentCustomer);
+                    var (grossPrice, _) = await GetShippingPriceAsync(price, currentCustomer);
 
-                    var grossPrice = response.grossPrice;
-
-                    var formattedPrice = await FormatPriceForWebhookAsync(grossPrice);
+                    var formattedPrice = await FormatShippingPriceAsync(grossPrice);
 
                     methods.Add(new ShippingMethodDto
                     {
