@@ -65,29 +65,29 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                 }
                 else
                 {
-                    var orderTotal = order.OrderTotal;
+                    var refundAmount = order.OrderTotal;
 
-                    if (decimal.TryParse(refund.Amount?.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out var cvt))
+                    if (decimal.TryParse(refund.Amount?.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out var paypalRefundAmount))
                     {
-                        orderTotal = cvt;
+                        refundAmount = paypalRefundAmount;
                         if (_paypalPaymentSettings.SupportMultiCurrency && order.CurrencyRate > decimal.Zero)
-                            orderTotal = Math.Round(cvt / order.CurrencyRate, 2);
+                            refundAmount = Math.Round(paypalRefundAmount / order.CurrencyRate, 2);
                     }
 
-                    if (orderTotal < order.OrderTotal && _orderProcessingService.CanPartiallyRefundOffline(order, orderTotal))
+                    if (refundAmount < order.OrderTotal && _orderProcessingService.CanPartiallyRefundOffline(order, refundAmount))
                     {
-                        await _orderProcessingService.PartiallyRefundOfflineAsync(order, orderTotal);
+                        await _orderProcessingService.PartiallyRefundOfflineAsync(order, refundAmount);
 
-                        await InsertOrderNoteAsync(order, $"The Order was partially refunded by PayPal Fastlane. Amount: {orderTotal}");
+                        await InsertOrderNoteAsync(order, $"The Order was partially refunded by PayPal Fastlane. Amount: {refundAmount}");
 
                         if (_showDebugInfo)
-                            await LogMessageAsync($"Order # {order.Id} is partially refunded in nopCommerce. Amount: {orderTotal}");
+                            await LogMessageAsync($"Order # {order.Id} is partially refunded in nopCommerce. Amount: {refundAmount}");
                     }
                     else if (_orderProcessingService.CanRefundOffline(order))
                     {
                         await _orderProcessingService.RefundOfflineAsync(order);
 
-                        await InsertOrderNoteAsync(order, $"Order was refunded by PayPal Fastlane. Amount: {orderTotal}");
+                        await InsertOrderNoteAsync(order, $"Order was refunded by PayPal Fastlane. Amount: {refundAmount}");
 
                         if (_showDebugInfo)
                             await LogMessageAsync($"Order # {order.Id} is refunded in nopCommerce.");
