@@ -354,11 +354,10 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
 
         try
         {
-            var rawRequestString = string.Empty;
+            string rawRequestString;
             using (var stream = new StreamReader(Request.Body, Encoding.UTF8))
             {
-                var body = await stream.ReadToEndAsync();
-                rawRequestString = body;
+                rawRequestString = await stream.ReadToEndAsync();
             }
 
             if (string.IsNullOrEmpty(_paypalPaymentSettings.WebhookId))
@@ -438,7 +437,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                 await _orderService.InsertOrderNoteAsync(new OrderNote
                 {
                     OrderId = order.Id,
-                    Note = MelveVo.Plugin.Payments.PayPalFastlane.PayPalFastlaneDefaults.GetText(await _workContext.GetWorkingLanguageAsync(), MelveVo.Plugin.Payments.PayPalFastlane.PayPalFastlaneDefaults.Capture),
+                    Note = PayPalFastlaneDefaults.GetText(await _workContext.GetWorkingLanguageAsync(), PayPalFastlaneDefaults.Capture),
                     DisplayToCustomer = false,
                     CreatedOnUtc = DateTime.UtcNow
                 });
@@ -452,10 +451,10 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                 }
             }
 
-            var transactions = await _customerService.GetCustomerByIdAsync(order.CustomerId);
-            transactions.PaypalCardTransactionHistory = DateTime.UtcNow;
+            var customer = await _customerService.GetCustomerByIdAsync(order.CustomerId);
+            customer.PaypalCardTransactionHistory = DateTime.UtcNow;
 
-            await _customerService.UpdateCustomerAsync(transactions);
+            await _customerService.UpdateCustomerAsync(customer);
         }
     }
 
@@ -475,16 +474,16 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                 await _orderService.InsertOrderNoteAsync(new OrderNote
                 {
                     OrderId = order.Id,
-                    Note = MelveVo.Plugin.Payments.PayPalFastlane.PayPalFastlaneDefaults.GetText(await _workContext.GetWorkingLanguageAsync(), MelveVo.Plugin.Payments.PayPalFastlane.PayPalFastlaneDefaults.Auth),
+                    Note = PayPalFastlaneDefaults.GetText(await _workContext.GetWorkingLanguageAsync(), PayPalFastlaneDefaults.Auth),
                     DisplayToCustomer = false,
                     CreatedOnUtc = DateTime.UtcNow
                 });
                 await _orderService.UpdateOrderAsync(order);
             }
 
-            var transactions = await _customerService.GetCustomerByIdAsync(order.CustomerId);
-            transactions.PaypalCardTransactionHistory = DateTime.UtcNow;
-            await _customerService.UpdateCustomerAsync(transactions);
+            var customer = await _customerService.GetCustomerByIdAsync(order.CustomerId);
+            customer.PaypalCardTransactionHistory = DateTime.UtcNow;
+            await _customerService.UpdateCustomerAsync(customer);
         }
     }
 
@@ -502,7 +501,7 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
             await _orderService.InsertOrderNoteAsync(new OrderNote
             {
                 OrderId = order.Id,
-                Note = MelveVo.Plugin.Payments.PayPalFastlane.PayPalFastlaneDefaults.GetText(await _workContext.GetWorkingLanguageAsync(), MelveVo.Plugin.Payments.PayPalFastlane.PayPalFastlaneDefaults.PartialRefund),
+                Note = PayPalFastlaneDefaults.GetText(await _workContext.GetWorkingLanguageAsync(), PayPalFastlaneDefaults.PartialRefund),
                 DisplayToCustomer = false,
                 CreatedOnUtc = DateTime.UtcNow
             });
