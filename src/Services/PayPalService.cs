@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using MelveVo.Plugin.Payments.PayPalFastlane.Helpers;
 using MelveVo.Plugin.Payments.PayPalFastlane.Models.Fastlane;
 using Newtonsoft.Json;
 using Nop.Core;
@@ -132,7 +133,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Services
                     break;
             }
 
-            return string.Format("{0}", startDate.ToString("yyyy-MM-dd"));
+            return startDate.ToString("yyyy-MM-dd");
         }
 
         #endregion
@@ -170,7 +171,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Services
 
             try
             {
-                // 1) Convert amount and currency consistently
+                // Convert amount and currency consistently
                 var (convertedAmount, convertedCurrency) = await ConvertAmountAsync(
                     processPaymentRequest.OrderTotal,
                     _payPalFastlaneSettings.SupportMultiCurrency,
@@ -184,7 +185,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Services
                 }
 
                 
-                // 3) Fastlane v2 order request (no external SDK types)
+                // Fastlane v2 order request (no external SDK types)
                 var orderRequest = new FastlaneOrderRequest
                 {
                     Intent = _payPalFastlaneSettings.TransactMode == TransactMode.Authorize ? "AUTHORIZE" : "CAPTURE",
@@ -260,7 +261,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Services
                     await LogDebugAsync($"paypalOrderRequest: {reqJson.Replace(paymentToken, "[PAYMENT_TOKEN]")}");
                 }
 
-                // 4) Call PayPal phase 2 
+                // Call PayPal
                 var paypalOrderResponse = await _apiClient.CreateOrderAsync(orderRequest);
 
                 if (string.IsNullOrEmpty(paypalOrderResponse.Id))
@@ -278,7 +279,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Services
                     await LogDebugAsync($"paypalOrderResponse:Status: {paypalOrderResponse.Status}");
                 }
 
-                // 5) Return the order response
+                // Return the order response
                 return paypalOrderResponse;
             }
             catch (PayPalApiException ppEx)
@@ -405,7 +406,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Services
                 }
             }
 
-            var cardBrand = MelveVo.Plugin.Payments.PayPalFastlane.Helpers.PaymentDetailsHelper
+            var cardBrand = PaymentDetailsHelper
                 .GetCardBrand(paymentSource);
 
 
@@ -413,30 +414,30 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Services
             {
                 SetCustomValue(
                     PayPalFastlaneDefaults.AvsResultCustomValue,
-                    MelveVo.Plugin.Payments.PayPalFastlane.Helpers.PaymentDetailsHelper.FormatAvs(processorResponse.AvsCode, cardBrand));
+                    PaymentDetailsHelper.FormatAvs(processorResponse.AvsCode, cardBrand));
             }
 
             if (addCvv)
             {
                 SetCustomValue(
                     PayPalFastlaneDefaults.Cvv2ResultCustomValue,
-                    MelveVo.Plugin.Payments.PayPalFastlane.Helpers.PaymentDetailsHelper.FormatCvv(processorResponse.CvvCode));
+                    PaymentDetailsHelper.FormatCvv(processorResponse.CvvCode));
             }
 
             if (!customValues.TryGetValue(PayPalFastlaneDefaults.PaidWithCustomValue, out _))
             {
-                SetCustomValue(PayPalFastlaneDefaults.PaidWithCustomValue, MelveVo.Plugin.Payments.PayPalFastlane.Helpers.PaymentDetailsHelper.FormatPaidWith(paymentSource, null));
+                SetCustomValue(PayPalFastlaneDefaults.PaidWithCustomValue, PaymentDetailsHelper.FormatPaidWith(paymentSource, null));
             }
 
             if (!customValues.TryGetValue(PayPalFastlaneDefaults.PayerAccountCustomValue, out _))
             {
-                SetCustomValue(PayPalFastlaneDefaults.PayerAccountCustomValue, MelveVo.Plugin.Payments.PayPalFastlane.Helpers.PaymentDetailsHelper.FormatPayerAccount(paymentSource));
+                SetCustomValue(PayPalFastlaneDefaults.PayerAccountCustomValue, PaymentDetailsHelper.FormatPayerAccount(paymentSource));
             }            
 
             order.CustomValuesXml = customValues.SerializeToXml();
 
             await LogDebugAsync(
-                $"PayPal: order _{order.Id}. Added payment details.{MelveVo.Plugin.Payments.PayPalFastlane.Helpers.PaymentDetailsHelper.FormatLogDetails(processorResponse, paymentSource)}");
+                $"PayPal: order _{order.Id}. Added payment details.{PaymentDetailsHelper.FormatLogDetails(processorResponse, paymentSource)}");
 
             return true;
 
