@@ -247,7 +247,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Components
             if (orderTotal.HasValue && orderTotal.Value == decimal.Zero)
             {
                 if (_showDebugInfo)
-				await LogMessage($"Widget hidden: total = {0}.");
+				await LogMessage("Widget hidden: total = 0.");
                 return Content("");
             }
 

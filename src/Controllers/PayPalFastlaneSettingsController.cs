@@ -437,9 +437,7 @@ namespace MelveVo.Plugin.Payments.PayPalFastlane.Controllers
                 }
                 _apiClient.UseSettings(payPalFastlaneSettings);
 
-                var success = await _apiClient.DeleteWebhookAsync(payPalFastlaneSettings.WebhookId);
-
-                return success;
+                return await _apiClient.DeleteWebhookAsync(payPalFastlaneSettings.WebhookId);
             }
             catch (PayPalApiException pe)
             {
