@@ -200,7 +200,6 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
         try
         {
             var customer = await _workContext.GetCurrentCustomerAsync();
-            var store = await _storeContext.GetCurrentStoreAsync();
 
             if (_showDebugInfo)
             {
@@ -257,7 +256,6 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
         try
         {
             var customer = await _workContext.GetCurrentCustomerAsync();
-            var store = await _storeContext.GetCurrentStoreAsync();
 
             if (_showDebugInfo)
             {
