@@ -45,6 +45,11 @@ public static class PayPalFastlaneDefaults
     public static string PayerAccountCustomValue => "PayerAccount";
 
     /// <summary>
+    /// Gets a name of the order's attribute that holds the ids of the PayPal refunds made in the shop
+    /// </summary>
+    public static string RefundIds => "PayPalFastlaneRefundIds";
+
+    /// <summary>
     /// Gets a request timeout in seconds
     /// </summary>
     public static int RequestTimeout => 10;

@@ -450,6 +450,10 @@ public class PayPalFastlanePaymentProcessor : BasePlugin, IPaymentMethod
                 currency?.CurrencyCode ?? "USD"
             );
 
+            //keep the refund id, so that the webhook does not record this refund a second time
+            var refundIds = await _genericAttributeService.GetAttributeAsync<string>(refundPaymentRequest.Order, PayPalFastlaneDefaults.RefundIds);
+            await _genericAttributeService.SaveAttributeAsync(refundPaymentRequest.Order, PayPalFastlaneDefaults.RefundIds, $"{refundIds} {refund.Id}".TrimStart());
+
             result.NewPaymentStatus = PaymentStatus.Pending;
             if (refund.Status.ToLowerInvariant() == "completed")
             {

@@ -63,6 +63,11 @@ public partial class PayPalFastlanePaymentController : BasePaymentController
                     if (_showDebugInfo)
                         await LogMessageAsync($"Order # {order.Id} can't be refunded. Payment status is {order.PaymentStatus}");
                 }
+                else if ((await _genericAttributeService.GetAttributeAsync<string>(order, PayPalFastlaneDefaults.RefundIds))?.Split(' ').Contains(refund.Id) == true)
+                {
+                    if (_showDebugInfo)
+                        await LogMessageAsync($"Refund {refund.Id} of order # {order.Id} is already recorded in nopCommerce.");
+                }
                 else
                 {
                     var refundAmount = order.OrderTotal;

@@ -164,11 +164,17 @@ public class WebhookTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Refunds_at_paypal_refund_the_order_partly_or_in_full()
+    public async Task Refunds_at_paypal_refund_the_order_partly_or_in_full_and_one_made_in_the_shop_only_once()
     {
         await using var _ = await _store.ChangeSettingsAsync<PayPalFastlaneSettings>(s => s.TransactMode = TransactMode.AuthorizeAndCapture);
         var partly = await PlaceOrderAsync();
         var full = await PlaceOrderAsync();
+        var inShop = await PlaceOrderAsync();
+
+        await _admin.OrderActionAsync(inShop, "partialrefund", "5.00");
+        var events = JObject.Parse(await _payPal.GetStringAsync("/v1/notifications/webhooks-events"))["events"];
+        await SendEventAsync("PAYMENT.CAPTURE.REFUNDED", (string)events.Last(e => (string)e.SelectToken("resource.supplementary_data.related_ids.capture_id") == inShop.CaptureTransactionId)["resource"]["id"]);
+        Assert.Equal((PaymentStatus.PartiallyRefunded, 5m), (inShop.PaymentStatus, inShop.RefundedAmount));
 
         for (var i = 0; i < 2; i++)
         {
